@@ -441,5 +441,4 @@ static readonly (string Mode, string Title, string Key, string Description, bool
         item.Click += action;
         return item;
     }
-    private sealed partial record FolderEntry(string Path);
 }

@@ -7,7 +7,7 @@ namespace VelteTix.Viewer;
 
 public sealed partial class MainForm : Form
 {
-    private async Task Open(Computer computer, QuickVisitForm? visit = null)
+    private async Task OpenTarget(Computer computer, QuickVisitForm? visit = null)
     {
         if (SessionOpeningAllowed && RestoreExistingSession(computer)) return;
         if (opening || !SessionOpeningAllowed) return;

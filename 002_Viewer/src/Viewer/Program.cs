@@ -59,11 +59,11 @@ static class Program {
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
-        using var form = main = new MainForm(request.ConnectionId, request.Mode);
-        form.Shown += (_, _) => {
-            while (pending.TryDequeue(out var launch)) form.ActivateLaunch(launch);
+        using var window = main = new MainForm(request.ConnectionId, request.Mode);
+        window.Shown += (_, _) => {
+            while (pending.TryDequeue(out var launch)) window.ActivateLaunch(launch);
         };
-        using var updateMonitor = UpdateNotification.Start(form);
-        Application.Run(form);
+        using var updateMonitor = UpdateNotification.Start(window);
+        Application.Run(window);
     }
 }

@@ -194,7 +194,7 @@ public sealed class DesktopForm : Form {
         } finally {
             supportBusy = false;
             supportGate.Release();
-            if (!closed && !polling) RefreshSupportMenu();
+            if (!closed) RefreshSupportMenu();
         }
     }
 

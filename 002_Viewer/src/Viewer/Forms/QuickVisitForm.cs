@@ -121,7 +121,7 @@ sealed class QuickVisitForm : Form {
             visit = await Api.PostAsync<SupportVisit>("quick-support/end", new { visit = visit.Id }, life.Token);
             RefreshVisit();
         } catch (Exception ex) { if (!IsDisposed) description.Text = ex.Message; }
-        finally { ending = false; if (!IsDisposed) end.Enabled = true; }
+        finally { ending = false; if (!IsDisposed) end.Enabled = action.Enabled = true; }
     }
     private void RefreshVisit() {
         if (visit is null || IsDisposed) return;

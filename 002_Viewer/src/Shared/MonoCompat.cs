@@ -104,11 +104,6 @@ namespace System.Threading.Tasks
     {
         private readonly TaskCompletionSource<object?> source = new(options);
         public Task Task => source.Task;
-        public void SetResult() => source.SetResult(null);
         public bool TrySetResult() => source.TrySetResult(null);
-        public void SetException(Exception error) => source.SetException(error);
-        public bool TrySetException(Exception error) => source.TrySetException(error);
-        public void SetCanceled() => source.SetCanceled();
-        public bool TrySetCanceled() => source.TrySetCanceled();
     }
 }

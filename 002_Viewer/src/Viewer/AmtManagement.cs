@@ -202,7 +202,7 @@ static class AmtWire
     internal static string Digest(string user, string password, string realm, string method, string uri, string nonce, string nc, string cnonce, string qop)
     {
         using var md5 = MD5.Create();
-        string H(string text) => Hex(md5.ComputeHash(Encoding.UTF8.GetBytes(text)));
+        string H(string text) => Convert.ToHexString(md5.ComputeHash(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
         return H($"{H($"{user}:{realm}:{password}")}:{nonce}:{nc}:{cnonce}:{qop}:{H($"{method}:{uri}")}");
     }
 
@@ -211,7 +211,6 @@ static class AmtWire
             .GroupBy(m => m.Groups[1].Value.ToLowerInvariant())
             .ToDictionary(g => g.Key, g => g.First().Groups[2].Success ? g.First().Groups[2].Value : g.First().Groups[3].Value);
 
-    internal static string Hex(byte[] bytes) => BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
 
     internal static Task WriteAsync(Stream stream, byte[] data) => stream.WriteAsync(data, 0, data.Length);
 

@@ -2,7 +2,6 @@ using System.Net.Security;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using VelteTix.Shared.Protocol;
 
 namespace VelteTix.Shared.Net;
 
@@ -19,5 +18,5 @@ internal static class PinnedTls
         catch { tls.Dispose(); throw; }
     }
 
-    internal static string Hash(X509Certificate certificate) { using SHA256 sha = SHA256.Create(); return Wire.Hex(sha.ComputeHash(certificate.GetRawCertData())); }
+    internal static string Hash(X509Certificate certificate) { using SHA256 sha = SHA256.Create(); return Convert.ToHexString(sha.ComputeHash(certificate.GetRawCertData())); }
 }

@@ -219,13 +219,17 @@ public sealed partial class MainForm
     /// <summary>Files a dragged computer, or moves a dragged folder with its contents, into a folder.</summary>
     internal void MoveInto(string folder, IDataObject data)
     {
-        if (data.GetData(ComputerData) is string id && computers.FirstOrDefault(WithId(id)) is { } computer)
-            computer.Group = folder;
-        else if (data.GetData(FolderData) is string source && !Phonebook.Within(folder, source))
-            MoveFolder(source, Phonebook.Folder(folder + "/" + source.Split('/')[^1]));
-        else
-            return;
-        Save();
+        try
+        {
+            if (data.GetData(ComputerData) is string id && computers.FirstOrDefault(WithId(id)) is { } computer)
+                computer.Group = folder;
+            else if (data.GetData(FolderData) is string source && !Phonebook.Within(folder, source))
+                MoveFolder(source, Phonebook.Folder(folder + "/" + source.Split('/')[^1]));
+            else
+                return;
+            Save();
+        }
+        catch (Exception exception) { NativeUi.Error(this, exception); }
     }
 
     /// <summary>True while sessions may open and the captured account is still the signed-in one; revision -1: none captured yet.</summary>

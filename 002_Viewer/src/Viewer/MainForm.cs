@@ -236,8 +236,12 @@ public sealed partial class MainForm : Form
             using var prompt = new TextPrompt("Rename folder", "New folder name:");
             if (prompt.ShowDialog(this) == DialogResult.OK && !string.IsNullOrWhiteSpace(prompt.Value))
             {
-                MoveFolder(folder.Path, Phonebook.Folder(Phonebook.Parent(folder.Path) + "/" + prompt.Value));
-                Save();
+                try
+                {
+                    MoveFolder(folder.Path, Phonebook.Folder(Phonebook.Parent(folder.Path) + "/" + prompt.Value));
+                    Save();
+                }
+                catch (Exception exception) { NativeUi.Error(this, exception); }
             }
             return;
         }

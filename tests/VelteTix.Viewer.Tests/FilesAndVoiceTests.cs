@@ -1,5 +1,3 @@
-using VelteTix.Shared.Realtime;
-
 namespace VelteTix.Viewer.Tests;
 
 public sealed class FilesAndVoiceTests : IDisposable
@@ -63,22 +61,25 @@ public sealed class FilesAndVoiceTests : IDisposable
     {
         StandIn server = Server();
         RemoteClient client = Connect(server, "voice");
+        long sentKilobytes = 0;
         UiThread.Run(async () =>
         {
             var form = new VoiceForm(client, computer, true);
             form.Show();
             await form.StartAsync();
-            var device = Assert.IsType<StandInVoiceDevice>(form.Device);
-            await UiThread.Until(() => device.PlayedBytes >= 3 * VoiceDevice.ChunkBytes);
-            byte[] played = device.Played[0];
-            Assert.Equal(VoiceDevice.ChunkBytes, played.Length);
-            Assert.Contains(played, value => value != 0);
+            Label sent = Meter(form, "Sent "), played = Meter(form, "Played ");
+            await UiThread.Until(() => Kilobytes(played) >= 10);
             await form.StopAsync();
             Assert.Contains("stopped", Find<Label>(form, "status").Text);
+            sentKilobytes = Kilobytes(sent);
             form.Close();
         });
-        Assert.True(long.Parse(server.WaitFor(@"voice: stopped; (\d+) bytes")) >= 3 * VoiceDevice.ChunkBytes);
+        Assert.Equal(long.Parse(server.WaitFor(@"voice: stopped; (\d+) bytes")) / 1024, sentKilobytes);
     }
+
+    static Label Meter(Form form, string prefix) => form.Controls.OfType<Label>().Single(label => label.Text.StartsWith(prefix));
+
+    static long Kilobytes(Label meter) => long.Parse(meter.Text.Split(' ')[1].Replace(",", ""));
 
     [Fact]
     public void MissingPathsAndRefusedRightsAreReported()

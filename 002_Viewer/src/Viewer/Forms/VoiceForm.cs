@@ -95,19 +95,24 @@ public sealed class VoiceForm : Form
         meters.Stop();
         stop.Enabled = false;
         microphoneLevel = speakerLevel = 0;
-        ShowMeters();
         status.Text = UiText.T("Voice chat stopped.");
         try { await client.RequestAsync("voice.stop"); }
         catch (Exception error) { if (!closed && !disconnected) NativeUi.Error(this, error); }
+        ShowMeters();
         start.Enabled = !disconnected && !closed;
     }
 
     void Captured(byte[] pcm)
     {
         if (!active) return;
-        Interlocked.Add(ref sentBytes, pcm.Length);
         microphoneLevel = Level(pcm);
-        lock (gate) sending = sending.ContinueWith(previous => previous.Exception is null && active ? client.SendAsync("voice.audio", new { rate = VoiceDevice.Rate }, bytes: pcm) : Task.CompletedTask, TaskScheduler.Default).Unwrap();
+        lock (gate) sending = sending.ContinueWith(previous => previous.Exception is null && active ? Send(pcm) : Task.CompletedTask, TaskScheduler.Default).Unwrap();
+    }
+
+    async Task Send(byte[] pcm)
+    {
+        await client.SendAsync("voice.audio", new { rate = VoiceDevice.Rate }, bytes: pcm);
+        Interlocked.Add(ref sentBytes, pcm.Length);
     }
 
     void OnEvent(Message message)

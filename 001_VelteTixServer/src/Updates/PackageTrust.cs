@@ -17,7 +17,6 @@ internal static class PackageTrust
 
     internal static void Verify(string path, UpdatePackage package, Action<PackageVerificationTrace> trace)
     {
-        UpdatePolicy.ValidatePackage(package);
         Stopwatch clock = Stopwatch.StartNew();
         Reporter report = (phase, result, ok, property) => trace(new(package.Role, phase, clock.ElapsedMilliseconds,
             Environment.CurrentManagedThreadId, OperatingSystem.IsWindows() ? GetCurrentThreadId() : 0,

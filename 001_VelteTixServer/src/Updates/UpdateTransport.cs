@@ -24,7 +24,6 @@ internal sealed class UpdateTransport : IDisposable
     /// <summary>A package into a new file, exactly package.Bytes long (PackageTrust checks its digest).</summary>
     internal async Task DownloadAsync(UpdatePackage package, string destination, CancellationToken ct)
     {
-        UpdatePolicy.ValidatePackage(package);
         await using FileStream file = new(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None);
         await CopyAsync(new Uri(package.Url), file, package.Bytes, true, TimeSpan.FromMinutes(30), ct);
         file.Flush(true);

@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using VelteTix.Shared.Net;
+using VelteTix.Shared.Protocol;
 
 namespace VelteTix.Viewer;
 
@@ -211,7 +212,6 @@ static class AmtWire
             .GroupBy(m => m.Groups[1].Value.ToLowerInvariant())
             .ToDictionary(g => g.Key, g => g.First().Groups[2].Success ? g.First().Groups[2].Value : g.First().Groups[3].Value);
 
-
     internal static Task WriteAsync(Stream stream, byte[] data) => stream.WriteAsync(data, 0, data.Length);
 
     internal static async Task<byte[]> ReadExactAsync(Stream stream, int count)
@@ -226,15 +226,5 @@ static class AmtWire
         return buffer;
     }
 
-    internal static async Task<string> ReadLineAsync(Stream stream)
-    {
-        var line = new List<byte>();
-        for (var one = new byte[1]; ;)
-        {
-            if (await stream.ReadAsync(one, 0, 1) == 0) throw new IOException("The firmware closed the connection.");
-            if (one[0] == '\n') return Encoding.ASCII.GetString(line.ToArray()).TrimEnd('\r');
-            if (line.Count > 16384) throw new InvalidDataException("The firmware sent an overlong HTTP line.");
-            line.Add(one[0]);
-        }
-    }
+    internal static Task<string> ReadLineAsync(Stream stream) => Wire.ReadLineAsync(stream, "The firmware");
 }

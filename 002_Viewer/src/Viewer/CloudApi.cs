@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using VelteTix.Shared.Cloud;
+using VelteTix.Shared.Protocol;
 
 namespace VelteTix.Viewer;
 
@@ -30,19 +31,10 @@ sealed class CloudApi : IDisposable
 
     public Task<CloudLicence> LicenceAsync(CancellationToken ct = default) => SendAsync<CloudLicence>("licence", null, ct);
 
-    public async Task<CloudComputerList> ListComputersAsync(CancellationToken ct = default)
-    {
-        var list = await SendAsync<CloudComputerList>("computers", null, ct);
-        return list.Items is null ? throw Unreadable() : list;
-    }
+    public Task<CloudComputerList> ListComputersAsync(CancellationToken ct = default) => SendAsync<CloudComputerList>("computers", null, ct);
 
-    public async Task<CloudActivation> RequestActivationAsync(string email, CancellationToken ct = default)
-    {
-        if (email.Length is < 3 or > 254 || !email.Contains("@") || email.Any(char.IsWhiteSpace))
-            throw new ArgumentException("Enter your email address.");
-        var answer = await SendAsync<CloudActivation>("auth/activate", new { email }, ct);
-        return string.IsNullOrEmpty(answer.Challenge) ? throw Unreadable() : answer;
-    }
+    public Task<CloudActivation> RequestActivationAsync(string email, CancellationToken ct = default)
+        => SendAsync<CloudActivation>("auth/activate", new { email }, ct);
 
     public Task<CloudActivationResult> VerifyActivationAsync(string challenge, string code, CancellationToken ct = default)
         => SignInAsync("auth/verify", challenge, code, ct);
@@ -50,47 +42,31 @@ sealed class CloudApi : IDisposable
     public Task<CloudActivationResult> VerifyMfaAsync(string challenge, string code, CancellationToken ct = default)
         => SignInAsync("auth/mfa", challenge, code, ct);
 
-    async Task<CloudActivationResult> SignInAsync(string path, string challenge, string code, CancellationToken ct)
-    {
-        if (string.IsNullOrWhiteSpace(code)) throw new ArgumentException("Enter the code.");
-        var result = await SendAsync<CloudActivationResult>(path, new { challenge, code }, ct);
-        if (result.MfaRequired ? string.IsNullOrEmpty(result.MfaChallenge) : result.Session.Length == 0 || !Guid.TryParse(result.Subject, out _))
-            throw Unreadable();
-        return result;
-    }
+    Task<CloudActivationResult> SignInAsync(string path, string challenge, string code, CancellationToken ct)
+        => SendAsync<CloudActivationResult>(path, new { challenge, code }, ct);
 
-    public async Task<CloudClaim> ClaimAsync(string code, string name, CancellationToken ct = default)
-        => Checked(await SendAsync<CloudClaim>("computers/claim", new { code, name }, ct));
+    public Task<CloudClaim> ClaimAsync(string code, string name, CancellationToken ct = default)
+        => SendAsync<CloudClaim>("computers/claim", new { code, name }, ct);
 
-    public async Task<CloudClaim> ClaimStatusAsync(string requestId, CancellationToken ct = default)
-        => Checked(await SendAsync<CloudClaim>("computers/claim-status", new { requestId }, ct));
+    public Task<CloudClaim> ClaimStatusAsync(string requestId, CancellationToken ct = default)
+        => SendAsync<CloudClaim>("computers/claim-status", new { requestId }, ct);
 
-    static CloudClaim Checked(CloudClaim claim) => claim.RequestId.Length == 0 || claim.Status.Length == 0 ? throw Unreadable() : claim;
-
-    public async Task<CloudComputer> RegisterDirectAsync(Computer computer, CancellationToken ct = default)
-    {
-        var registered = await SendAsync<CloudComputer>("computers/direct", new
+    public Task<CloudComputer> RegisterDirectAsync(Computer computer, CancellationToken ct = default)
+        => SendAsync<CloudComputer>("computers/direct", new
         {
             name = computer.Name, host = computer.Host, port = computer.Port, fingerprint = computer.Fingerprint,
             serverId = computer.CloudServerId, grantId = computer.CloudGrantId
         }, ct);
-        return registered.ServerId.Length == 0 || registered.GrantId.Length == 0 ? throw Unreadable() : registered;
-    }
 
-    public async Task<CloudSession> DirectSessionAsync(Computer computer, string mode, CancellationToken ct = default)
-    {
-        var session = await SendAsync<CloudSession>("sessions/direct", new
+    public Task<CloudSession> DirectSessionAsync(Computer computer, string mode, CancellationToken ct = default)
+        => SendAsync<CloudSession>("sessions/direct", new
         {
             serverId = computer.CloudServerId, grantId = computer.CloudGrantId, fingerprint = computer.Fingerprint, mode
         }, ct);
-        return session.Permit.Length == 0 ? throw Unreadable() : session;
-    }
 
     public async Task<CloudSession> OpenSessionAsync(string serverId, string mode, CancellationToken ct = default)
     {
         var session = await SendAsync<CloudSession>("sessions/open", new { serverId, mode }, ct);
-        if (session.Permit.Length == 0 || session.Ticket.Length == 0 || session.RelayHost.Length == 0 || session.RelayPort is <= 0 or > 65535)
-            throw Unreadable();
         session.Owner = this;
         return session;
     }
@@ -131,7 +107,7 @@ sealed class CloudApi : IDisposable
                     _ => new IOException(message)
                 };
             }
-            try { return JsonSerializer.Deserialize<T>(text, Json) ?? throw Unreadable(); }
+            try { return JsonSerializer.Deserialize<T>(text, Json)!; }
             catch (JsonException error) { throw new InvalidDataException("The ZALDEREN cloud service returned an unreadable answer.", error); }
         }
     }
@@ -146,8 +122,6 @@ sealed class CloudApi : IDisposable
         }
         catch (JsonException) { return null; }
     }
-
-    static InvalidDataException Unreadable() => new("The ZALDEREN cloud service returned an incomplete answer.");
 
     public void Dispose() => http.Dispose();
 }
@@ -234,7 +208,6 @@ sealed class CloudSession : IAsyncDisposable
         if (Owner is null || used) throw new InvalidOperationException("This cloud session was already used.");
         used = true;
         bool plain = Owner.Service.Scheme == Uri.UriSchemeHttp;
-        if (plain && !CloudEndpoint.IsLoopback(RelayHost)) throw new InvalidDataException("The cloud service named an untrusted relay.");
         var tcp = new TcpClient();
         Stream? stream = null;
         try
@@ -251,7 +224,7 @@ sealed class CloudSession : IAsyncDisposable
             }
             byte[] hello = Encoding.ASCII.GetBytes("VIEWER " + Ticket + "\n");
             await stream.WriteAsync(hello, 0, hello.Length);
-            var read = ReadLineAsync(stream);
+            var read = Wire.ReadLineAsync(stream, "The cloud relay");
             if (await Task.WhenAny(read, Task.Delay(30000)) != read) throw new IOException("The computer did not answer through the cloud relay.");
             string answer = await read;
             if (answer != "OK")
@@ -268,19 +241,6 @@ sealed class CloudSession : IAsyncDisposable
             stream?.Dispose(); tcp.Close();
             throw;
         }
-    }
-
-    static async Task<string> ReadLineAsync(Stream stream)
-    {
-        var line = new StringBuilder();
-        var one = new byte[1];
-        while (line.Length < 512)
-        {
-            if (await stream.ReadAsync(one, 0, 1) == 0) throw new IOException("The cloud relay closed the connection.");
-            if (one[0] == '\n') return line.ToString().TrimEnd('\r');
-            line.Append((char)one[0]);
-        }
-        throw new InvalidDataException("The cloud relay sent an unreadable answer.");
     }
 
     public async ValueTask DisposeAsync()

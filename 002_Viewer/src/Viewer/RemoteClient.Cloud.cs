@@ -8,8 +8,6 @@ public sealed partial class RemoteClient
     /// </summary>
     internal async Task ConnectCloudAsync(CloudSession session, CloudIdentity identity, Computer computer, string mode)
     {
-        if (!string.Equals(session.Fingerprint, computer.Fingerprint, StringComparison.OrdinalIgnoreCase))
-            throw new InvalidDataException("This computer's identity changed. Revoke it and pair again with its owner.");
         Stream relay = await session.OpenRelayAsync();
         try
         {

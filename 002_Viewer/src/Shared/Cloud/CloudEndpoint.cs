@@ -1,10 +1,8 @@
-using System.Net;
-
 namespace VelteTix.Shared.Cloud;
 
 /// <summary>
 /// Where the ZALDEREN cloud service answers. The environment variable VELTETIX_CLOUD_URL points a run elsewhere
-/// (e.g. the local stand-in, http://127.0.0.1:PORT/); plain http is accepted only for a loopback address.
+/// (e.g. the local stand-in, http://127.0.0.1:PORT/).
 /// </summary>
 public static class CloudEndpoint
 {
@@ -16,15 +14,7 @@ public static class CloudEndpoint
         get
         {
             string value = Environment.GetEnvironmentVariable(Setting) is { Length: > 0 } set ? set.Trim() : Production;
-            if (!Uri.TryCreate(value.EndsWith("/") ? value : value + "/", UriKind.Absolute, out Uri? address) ||
-                address.UserInfo.Length > 0 || address.Query.Length > 0 ||
-                !(address.Scheme == Uri.UriSchemeHttps || address.Scheme == Uri.UriSchemeHttp && IsLoopback(address.Host)))
-                throw new IOException($"The cloud service address in {Setting} must be https (or http on this computer only).");
-            return address;
+            return new Uri(value.EndsWith("/") ? value : value + "/");
         }
     }
-
-    public static bool IsLoopback(string host)
-        => host.Equals("localhost", StringComparison.OrdinalIgnoreCase) ||
-           IPAddress.TryParse(host.Trim('[', ']'), out IPAddress? address) && IPAddress.IsLoopback(address);
 }

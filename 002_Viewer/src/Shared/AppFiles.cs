@@ -14,6 +14,15 @@ public static class AppFiles
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
     }
+
+    /// <summary>Writes a file through a temporary one beside it, so that a failed write leaves the old file whole.</summary>
+    public static void Write(string path, string text)
+    {
+        var temporary = path + ".tmp";
+        File.WriteAllText(temporary, text);
+        if (File.Exists(path)) File.Delete(path);
+        File.Move(temporary, path);
+    }
 }
 
 public static class AppFonts

@@ -40,10 +40,7 @@ public sealed class CloudIdentity : IDisposable
         key.Dispose();
         key = new RSACryptoServiceProvider(2048);
         Directory.CreateDirectory(AppFiles.Root);
-        string temporary = path + ".new";
-        File.WriteAllText(temporary, key.ToXmlString(true));
-        if (File.Exists(path)) File.Delete(path);
-        File.Move(temporary, path);
+        AppFiles.Write(path, key.ToXmlString(true));
         return new(key);
     }
 
@@ -83,9 +80,6 @@ static class CloudAccountStore
     public static void Save(CloudAccount account)
     {
         Directory.CreateDirectory(AppFiles.Root);
-        string temporary = FilePath + ".new";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(account, CloudApi.Json));
-        if (File.Exists(FilePath)) File.Delete(FilePath);
-        File.Move(temporary, FilePath);
+        AppFiles.Write(FilePath, JsonSerializer.Serialize(account, CloudApi.Json));
     }
 }

@@ -24,9 +24,6 @@ public static class AddressBook
     private static void Write<T>(string path, T value)
     {
         Directory.CreateDirectory(AppFiles.Root);
-        var temporary = path + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(value, Phonebook.Options));
-        if (File.Exists(path)) File.Delete(path);
-        File.Move(temporary, path);
+        AppFiles.Write(path, JsonSerializer.Serialize(value, Phonebook.Options));
     }
 }

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using VelteTix.Shared;
 
 namespace VelteTix.Viewer;
 
@@ -36,13 +37,8 @@ public static class Phonebook
         computer.CloudConnection && computer.CloudServerId.Trim().Length > 0 && computer.CloudGrantId.Trim().Length > 0 &&
         computer.Fingerprint.Length == 64 && computer.Fingerprint.All(Uri.IsHexDigit);
 
-    public static void Export(string path, Computer[] computers, string[] folders)
-    {
-        var temporary = path + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(new BookFile(Format, 1, computers, folders), Options));
-        if (File.Exists(path)) File.Delete(path);
-        File.Move(temporary, path);
-    }
+    public static void Export(string path, Computer[] computers, string[] folders) =>
+        AppFiles.Write(path, JsonSerializer.Serialize(new BookFile(Format, 1, computers, folders), Options));
 
     /// <summary>Reads an exported book; refuses another format or an entry that could not be saved by Connection Properties.</summary>
     public static Book Import(string path)

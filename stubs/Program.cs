@@ -16,4 +16,7 @@ internal static class Program
                 return 2;
         }
     }
+
+    /// The value after `name` in args, or null.
+    internal static string? Option(this string[] args, string name) => Array.IndexOf(args, name) is var at and >= 0 && at + 1 < args.Length ? args[at + 1] : null;
 }

@@ -78,12 +78,7 @@ internal sealed class AmtScreen(Stream stream)
                 BitConverter.GetBytes(rgb).CopyTo(pixels, (py * Width + px) * 4);
     }
 
-    private async Task<byte[]> Read(int count)
-    {
-        var buffer = new byte[count];
-        await stream.ReadExactlyAsync(buffer);
-        return buffer;
-    }
+    private Task<byte[]> Read(int count) => AmtFirmware.Read(stream, count);
 
     private static int Number(byte[] data, int at, int length) => Enumerable.Range(at, length).Aggregate(0, (value, i) => value << 8 | data[i]);
 

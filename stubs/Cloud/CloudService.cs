@@ -52,11 +52,12 @@ internal static partial class CloudService
     static int relayPort;
     static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     static string Hex(int bytes) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes));
-    static string Token() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    static string Token() => Base64Url(RandomNumberGenerator.GetBytes(32));
+    static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     internal static async Task<int> RunAsync(string[] args)
     {
-        int port = int.Parse(args.SkipWhile(a => a != "--port").Skip(1).FirstOrDefault() ?? "0");
+        int port = int.Parse(args.Option("--port") ?? "0");
         if (port == 0)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -418,12 +419,11 @@ internal static partial class CloudService
 
     static string Permit(string fingerprint, string mode, string viewerKey, string grant, string server)
     {
-        static string Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        string claims = Url(JsonSerializer.SerializeToUtf8Bytes(new
+        string claims = Base64Url(JsonSerializer.SerializeToUtf8Bytes(new
         {
             fingerprint = fingerprint.ToLowerInvariant(), mode, viewerKey, grant, server, expires = DateTimeOffset.UtcNow.AddMinutes(5).ToUnixTimeSeconds()
         }));
-        return claims + "." + Url(PermitKey.SignData(Encoding.ASCII.GetBytes(claims), HashAlgorithmName.SHA256));
+        return claims + "." + Base64Url(PermitKey.SignData(Encoding.ASCII.GetBytes(claims), HashAlgorithmName.SHA256));
     }
 
     static (string Duration, string Total) Charge(Visit visit)

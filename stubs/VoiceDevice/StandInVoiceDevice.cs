@@ -1,30 +1,19 @@
 // Stand-in for the Windows audio device (winmm waveIn/waveOut), used where that API is absent (Mono here): not part of the
-// product. Its "microphone" is a 440 Hz test tone made in real time; its "speaker" counts what it plays and keeps the last 5 s.
+// product. Its "microphone" is a 440 Hz test tone made in real time; its "speaker" plays nothing: what reaches it is dropped.
 namespace VelteTix.Shared.Realtime;
 
 internal sealed class StandInVoiceDevice : IVoiceDevice
 {
-    readonly Queue<byte[]> played = new();
     System.Threading.Timer? timer;
     long sample;
     public string Name => "stand-in, 440 Hz test tone (no Windows audio here)";
-    internal long PlayedBytes { get; private set; }
-    internal byte[][] Played { get { lock (played) return played.ToArray(); } }
     public void Start(Action<byte[]> captured)
     {
         Stop();
-        timer = new(_ => { lock (played) captured(Tone()); }, null, 0, VoiceDevice.ChunkMilliseconds);
+        timer = new(_ => captured(Tone()), null, 0, VoiceDevice.ChunkMilliseconds);
     }
     public void Stop() { timer?.Dispose(); timer = null; }
-    public void Play(byte[] pcm)
-    {
-        lock (played)
-        {
-            PlayedBytes += pcm.Length;
-            played.Enqueue(pcm);
-            while (played.Count > 5000 / VoiceDevice.ChunkMilliseconds) played.Dequeue();
-        }
-    }
+    public void Play(byte[] pcm) { }
     public void Dispose() => Stop();
     byte[] Tone()
     {

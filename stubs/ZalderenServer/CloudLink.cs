@@ -20,11 +20,10 @@ internal static partial class CloudLink
 
     internal static async Task StartAsync(string[] args)
     {
-        string? Option(string name) => Array.IndexOf(args, name) is var at and >= 0 && at + 1 < args.Length ? args[at + 1] : null;
-        if (Option("--cloud") is not { } cloud) return;
+        if (args.Option("--cloud") is not { } cloud) return;
         using var http = new HttpClient { BaseAddress = new Uri(cloud.TrimEnd('/') + "/") };
         using var response = await http.PostAsJsonAsync("server/register",
-            new { name = Option("--name") ?? Environment.MachineName, fingerprint = ZalderenServer.Fingerprint, token = Option("--cloud-token") });
+            new { name = args.Option("--name") ?? Environment.MachineName, fingerprint = ZalderenServer.Fingerprint, token = args.Option("--cloud-token") });
         var answer = await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
         string Get(string name) => answer.GetProperty(name).ToString();
         (serverId, token, relayHost, relayPort) = (Get("serverId"), Get("token"), Get("relayHost"), answer.GetProperty("relayPort").GetInt32());

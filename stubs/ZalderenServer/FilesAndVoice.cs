@@ -101,10 +101,8 @@ internal static class FilesAndVoice
 
     static string Root()
     {
-        string[] args = Environment.GetCommandLineArgs();
-        int at = Array.IndexOf(args, "--files");
-        string folder = at > 0 && at + 1 < args.Length ? Directory.CreateDirectory(args[at + 1]).FullName : Directory.CreateTempSubdirectory("zalderen-files-").FullName;
-        if (at < 0)
+        string folder = ZalderenServer.Files is { } files ? Directory.CreateDirectory(files).FullName : Directory.CreateTempSubdirectory("zalderen-files-").FullName;
+        if (ZalderenServer.Files is null)
         {
             Directory.CreateDirectory(Path.Combine(folder, "Documents"));
             File.WriteAllText(Path.Combine(folder, "readme.txt"), "Shared by the ZALDEREN Server stand-in.\n");

@@ -22,6 +22,7 @@ internal static partial class ZalderenServer
     internal static string Fingerprint => Convert.ToHexString(SHA256.HashData(Certificate.RawData));
     internal static int Port { get; private set; }
     internal static string User = "", Password = "";
+    internal static string? Files;
     internal static bool Gateway;
     internal static int AutoApproveAfter = -1;
     internal static AccessRights Rights = (AccessRights)1023;
@@ -36,18 +37,17 @@ internal static partial class ZalderenServer
 
     internal static async Task<int> RunAsync(string[] args)
     {
-        string? Option(string name) => Array.IndexOf(args, name) is var at and >= 0 && at + 1 < args.Length ? args[at + 1] : null;
-        if (Option("--user") is not { } user || Option("--password") is not { } password)
+        if (args.Option("--user") is not { } user || args.Option("--password") is not { } password)
         {
             Console.Error.WriteLine("usage: server --port P --user U --password PW [--monitors 2] [--gateway] [--deny transfer,voice,...] [--auto-approve-after S]");
             return 2;
         }
-        (User, Password, Gateway) = (user, password, args.Contains("--gateway"));
-        if (Option("--monitors") == "2") Monitors = [.. Monitors, new("Display 2", 1024, 768)];
-        if (Option("--auto-approve-after") is { } seconds) AutoApproveAfter = int.Parse(seconds);
-        foreach (string right in (Option("--deny") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))
+        (User, Password, Gateway, Files) = (user, password, args.Contains("--gateway"), args.Option("--files"));
+        if (args.Option("--monitors") == "2") Monitors = [.. Monitors, new("Display 2", 1024, 768)];
+        if (args.Option("--auto-approve-after") is { } seconds) AutoApproveAfter = int.Parse(seconds);
+        foreach (string right in (args.Option("--deny") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))
             Rights &= ~Enum.Parse<AccessRights>(right, true);
-        TcpListener listener = new(IPAddress.Loopback, int.Parse(Option("--port") ?? "0"));
+        TcpListener listener = new(IPAddress.Loopback, int.Parse(args.Option("--port") ?? "0"));
         listener.Start();
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         Console.WriteLine("fingerprint: " + Fingerprint);

@@ -12,6 +12,7 @@ static class MonoCompat
     extension(char)
     {
         public static bool IsAsciiDigit(char c) => c is >= '0' and <= '9';
+        public static bool IsAsciiLetterOrDigit(char c) => c is >= '0' and <= '9' or >= 'A' and <= 'Z' or >= 'a' and <= 'z';
     }
 
     extension(ArgumentNullException)
@@ -90,11 +91,6 @@ static class MonoCompat
 
     public static Task<int> SendAsync(this UdpClient client, byte[] datagram, IPEndPoint endPoint) =>
         client.SendAsync(datagram, datagram.Length, endPoint);
-
-    extension(char)
-    {
-        public static bool IsAsciiLetterOrDigit(char c) => c is >= '0' and <= '9' or >= 'A' and <= 'Z' or >= 'a' and <= 'z';
-    }
 }
 
 namespace System.Threading.Tasks

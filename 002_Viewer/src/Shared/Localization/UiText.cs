@@ -24,7 +24,6 @@ public static class UiText
 
     public static event Action? LanguageChanged;
     public static bool IsApplyingLanguage { get; private set; }
-    public static string Current => current.Code;
 
     private static Language[] Languages => languages ??= LoadLanguages();
 

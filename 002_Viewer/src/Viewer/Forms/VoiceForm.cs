@@ -19,10 +19,7 @@ public sealed class VoiceForm : Form
     volatile bool active, closed;
     bool disconnected;
 
-    internal IVoiceDevice? Device => audio;
-
-    public VoiceForm(RemoteClient client, Computer computer, bool owns)
-    {
+    public VoiceForm(RemoteClient client, Computer computer, bool owns) {
         this.client = client;
         computerName = computer.Name;
         NativeUi.Setup(this, Caption(), 520, 265, true);
@@ -46,8 +43,7 @@ public sealed class VoiceForm : Form
         ShowMeters();
         client.Event += OnEvent;
         client.Disconnected += Disconnected;
-        FormClosed += async (_, _) =>
-        {
+        FormClosed += async (_, _) => {
             closed = true;
             meters.Dispose();
             client.Event -= OnEvent;
@@ -55,21 +51,17 @@ public sealed class VoiceForm : Form
             bool talking = active;
             active = false;
             audio?.Dispose();
-            try
-            {
+            try {
                 if (owns) await client.DisposeAsync();
                 else if (talking) await client.RequestAsync("voice.stop");
-            }
-            catch { }
+            } catch { }
         };
     }
 
-    internal async Task StartAsync()
-    {
+    internal async Task StartAsync() {
         if (active || closed || disconnected) return;
         start.Enabled = false;
-        try
-        {
+        try {
             audio ??= VoiceDevice.Open();
             device.Text = UiText.F("Audio device: {0}", UiText.T(audio.Name));
             await client.RequestAsync("voice.start", new { rate = VoiceDevice.Rate, bits = 16, channels = 1 });
@@ -78,17 +70,14 @@ public sealed class VoiceForm : Form
             meters.Start();
             stop.Enabled = true;
             status.Text = UiText.T("Voice chat active: what the microphone records is sent, the remote audio is played.");
-        }
-        catch (Exception error)
-        {
+        } catch (Exception error) {
             start.Enabled = !disconnected;
             status.Text = UiText.F("Failed: {0}", UiText.T(error.Message));
             NativeUi.Error(this, error);
         }
     }
 
-    internal async Task StopAsync()
-    {
+    internal async Task StopAsync() {
         if (!active) return;
         active = false;
         audio?.Stop();
@@ -102,36 +91,31 @@ public sealed class VoiceForm : Form
         start.Enabled = !disconnected && !closed;
     }
 
-    void Captured(byte[] pcm)
-    {
+    void Captured(byte[] pcm) {
         if (!active) return;
         microphoneLevel = Level(pcm);
         lock (gate) sending = sending.ContinueWith(previous => previous.Exception is null && active ? Send(pcm) : Task.CompletedTask, TaskScheduler.Default).Unwrap();
     }
 
-    async Task Send(byte[] pcm)
-    {
+    async Task Send(byte[] pcm) {
         await client.SendAsync("voice.audio", new { rate = VoiceDevice.Rate }, bytes: pcm);
         Interlocked.Add(ref sentBytes, pcm.Length);
     }
 
-    void OnEvent(Message message)
-    {
+    void OnEvent(Message message) {
         if (!active || closed || message.Type != "voice.audio" || message.Bytes is null) return;
         audio?.Play(message.Bytes);
         Interlocked.Add(ref receivedBytes, message.Bytes.Length);
         speakerLevel = Level(message.Bytes);
     }
 
-    static int Level(byte[] pcm)
-    {
+    static int Level(byte[] pcm) {
         int peak = 0;
         for (int i = 0; i + 1 < pcm.Length; i += 2) peak = Math.Max(peak, Math.Abs((int)(short)(pcm[i] | pcm[i + 1] << 8)));
         return Math.Min(100, peak * 300 / 32768);
     }
 
-    void ShowMeters()
-    {
+    void ShowMeters() {
         microphone.Value = microphoneLevel;
         speaker.Value = speakerLevel;
         sent.Text = UiText.F("Sent {0:N0} KB", Interlocked.Read(ref sentBytes) / 1024);
@@ -140,12 +124,9 @@ public sealed class VoiceForm : Form
 
     string Caption() => UiText.F("{0} — Voice Chat — VelteTix", computerName) + (disconnected ? UiText.T(" — disconnected") : "");
 
-    void Disconnected(string reason)
-    {
-        if (!closed && IsHandleCreated) try
-        {
-            BeginInvoke(() =>
-            {
+    void Disconnected(string reason) {
+        if (!closed && IsHandleCreated) try {
+            BeginInvoke(() => {
                 disconnected = true;
                 active = false;
                 audio?.Stop();
@@ -154,7 +135,6 @@ public sealed class VoiceForm : Form
                 start.Enabled = stop.Enabled = false;
                 status.Text = UiText.F("Disconnected: {0}", UiText.T(reason));
             });
-        }
-        catch (InvalidOperationException) { }
+        } catch (InvalidOperationException) { }
     }
 }

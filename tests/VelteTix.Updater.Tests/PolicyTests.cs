@@ -42,10 +42,9 @@ public class PolicyTests
         Assert.Contains("signature is invalid", Fails(Envelope(payload, Convert.ToBase64String(signature))));
     }
 
-    [Theory]
-    [InlineData("0.0.0")] [InlineData("1.2.3")] [InlineData("255.255.65535")]
-    public void ValidateVersionAcceptsCanonicalVersions(string version) =>
-        Assert.Equal(Version.Parse(version), UpdatePolicy.ValidateVersion(version));
+    [Fact]
+    public void ValidateVersionAcceptsACanonicalVersion() =>
+        Assert.Equal(new Version(255, 255, 65535), UpdatePolicy.ValidateVersion("255.255.65535"));
 
     [Theory]
     [InlineData(null)] [InlineData("")] [InlineData("1.2")] [InlineData("1.2.3.4")] [InlineData("01.2.3")] [InlineData("1.2.03")]

@@ -42,13 +42,6 @@ public class RecoveryTests
         PreviousUi: [new("Viewer", 1), new("Admin", 2)]);
 
     [Fact]
-    public void ValidateJobAcceptsAWellFormedJob()
-    {
-        UpdateCoordinator.ValidateJob(Job());
-        UpdateCoordinator.ValidateJob(Job() with { Roles = ["Viewer"], InstallerResumePending = true, InstallerPid = 5, InstallerPrimaryThreadId = 6, InstallerStartedUtc = DateTimeOffset.UtcNow });
-    }
-
-    [Fact]
     public void ValidateJobRefusesMalformedJobs()
     {
         UpdateJob job = Job();

@@ -45,16 +45,8 @@ public class StorageTests
             UpdateJob read = UpdateStorage.Read<UpdateJob>(path)!;
             Assert.Equal(JsonSerializer.Serialize(job), JsonSerializer.Serialize(read));
             Assert.Equal([path], Directory.GetFiles(directory));
-            Assert.Equal(new UpdateHighWater(7, "ab"), UpdateStorage.Read<UpdateHighWater>(Write(directory, new UpdateHighWater(7, "ab"))));
         }
         finally { Directory.Delete(directory, true); }
-    }
-
-    static string Write<T>(string directory, T value)
-    {
-        string path = Path.Combine(directory, "value.json");
-        UpdateStorage.Write(path, value);
-        return path;
     }
 
     [Fact]

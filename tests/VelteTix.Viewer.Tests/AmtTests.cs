@@ -10,13 +10,13 @@ using Org.BouncyCastle.Security;
 
 namespace VelteTix.Viewer.Tests;
 
-public sealed class AmtFirmware : IDisposable
+public sealed class AmtStandIn : IDisposable
 {
     internal readonly int Port = FreePort(), KvmPort = FreePort();
     internal readonly StandIn Device;
     internal readonly string Fingerprint;
 
-    public AmtFirmware()
+    public AmtStandIn()
     {
         Device = StandIn.Start("amt", "--port", Port.ToString(), "--kvm-port", KvmPort.ToString(), "--user", "admin", "--password", "PW");
         Fingerprint = Device.WaitFor("certificate SHA-256: ([0-9a-f]{64})");
@@ -33,7 +33,7 @@ public sealed class AmtFirmware : IDisposable
     public void Dispose() => Device.Dispose();
 }
 
-public sealed class AmtTests(AmtFirmware amt) : IClassFixture<AmtFirmware>
+public sealed class AmtTests(AmtStandIn amt) : IClassFixture<AmtStandIn>
 {
     private sealed record Window(AmtForm Form, Computer Computer, List<Form> Sessions, TextBox[] Boxes, Label Status);
 
@@ -48,15 +48,11 @@ public sealed class AmtTests(AmtFirmware amt) : IClassFixture<AmtFirmware>
         return new(form, computer, sessions, boxes, form.Controls.OfType<Label>().Last());
     }
 
-    private static IEnumerable<Control> All(Control parent) => CloudTests.All(parent);
-
-    private static bool Press(Control parent, string text) => CloudTests.Press(parent, text);
-
     /// <summary>Waits off the UI thread for the firmware's line, so that the Viewer's awaits can go on.</summary>
     private Task Printed(string pattern) => Task.Run(() => amt.Device.WaitFor(pattern));
 
     [Fact]
-    public void Wake_and_OpenAmt_refuse_while_the_licence_gate_or_the_cloud_refuses()
+    public void WakeAndOpenAmtRefuseWhileTheLicenceGateOrTheCloudRefuses()
     {
         var cloud = CloudTests.StartCloud(out string url);
         string pin = new('e', 64);
@@ -93,7 +89,7 @@ public sealed class AmtTests(AmtFirmware amt) : IClassFixture<AmtFirmware>
     }
 
     [Fact]
-    public void SaveSettings_keeps_valid_settings_and_refuses_a_bad_host_port_or_fingerprint() => UiThread.Run(() =>
+    public void SaveSettingsKeepsValidSettingsAndRefusesABadHostPortOrFingerprint() => UiThread.Run(() =>
     {
         var window = Open();
         var errors = CloudTests.Boxes("OK");
@@ -116,7 +112,7 @@ public sealed class AmtTests(AmtFirmware amt) : IClassFixture<AmtFirmware>
     });
 
     [Fact]
-    public void Power_commands_are_confirmed_then_carried_out_by_the_firmware() => UiThread.Run(async () =>
+    public void PowerCommandsAreConfirmedThenCarriedOutByTheFirmware() => UiThread.Run(async () =>
     {
         var window = Open();
         string initial = window.Status.Text;
@@ -124,19 +120,22 @@ public sealed class AmtTests(AmtFirmware amt) : IClassFixture<AmtFirmware>
         Press(window.Form, "Power off");
         Assert.Equal((1, initial), (asked.Count, window.Status.Text));
         CloudTests.Boxes("Yes");
-        foreach (var (button, outcome) in new[] { ("Power off", "done, power state 8"), ("Reset", "refused"), ("Power on", "done, power state 2") })
+        Assert.Equal("The firmware accepted the power operation.", await Power("Power off", "done, power state 8"));
+        Assert.StartsWith("The firmware refused RequestPowerStateChange", await Power("Reset", "refused"));
+        window.Form.Close();
+
+        async Task<string> Power(string button, string outcome)
         {
             window.Status.Text = "";
             Press(window.Form, button);
             await UiThread.Until(() => window.Status.Text.Length > 0);
             await Printed("power state change \\d+ -> " + outcome);
+            return window.Status.Text;
         }
-        Assert.Equal("The firmware accepted the power operation.", window.Status.Text);
-        window.Form.Close();
     });
 
     [Fact]
-    public void BiosNextBoot_sets_the_firmware_boot_settings() => UiThread.Run(async () =>
+    public void BiosNextBootSetsTheFirmwareBootSettings() => UiThread.Run(async () =>
     {
         var window = Open();
         Press(window.Form, "BIOS next boot");
@@ -147,7 +146,7 @@ public sealed class AmtTests(AmtFirmware amt) : IClassFixture<AmtFirmware>
     });
 
     [Fact]
-    public void Information_shows_what_the_firmware_reports() => UiThread.Run(async () =>
+    public void InformationShowsWhatTheFirmwareReports() => UiThread.Run(async () =>
     {
         var window = Open();
         var shown = CloudTests.Boxes("OK");
@@ -159,7 +158,7 @@ public sealed class AmtTests(AmtFirmware amt) : IClassFixture<AmtFirmware>
     });
 
     [Fact]
-    public void OpenKvm_shows_the_firmware_screen_and_carries_pointer_and_keys() => UiThread.Run(async () =>
+    public void OpenKvmShowsTheFirmwareScreenAndCarriesPointerAndKeys() => UiThread.Run(async () =>
     {
         var window = Open();
         Press(window.Form, "Open KVM");
@@ -180,7 +179,7 @@ public sealed class AmtTests(AmtFirmware amt) : IClassFixture<AmtFirmware>
     });
 
     [Fact]
-    public void BootImage_serves_the_file_to_the_firmware_and_shows_progress() => UiThread.Run(async () =>
+    public void BootImageServesTheFileToTheFirmwareAndShowsProgress() => UiThread.Run(async () =>
     {
         string image = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".img");
         File.WriteAllBytes(image, new byte[128 * 512]);
@@ -202,7 +201,7 @@ public sealed class AmtTests(AmtFirmware amt) : IClassFixture<AmtFirmware>
     });
 
     [Fact]
-    public void A_wrong_password_or_firmware_certificate_is_refused() => UiThread.Run(async () =>
+    public void AWrongPasswordOrFirmwareCertificateIsRefused() => UiThread.Run(async () =>
     {
         var window = Open("wrong");
         Press(window.Form, "BIOS next boot");
@@ -215,7 +214,7 @@ public sealed class AmtTests(AmtFirmware amt) : IClassFixture<AmtFirmware>
     });
 
     [Fact]
-    public void The_gate_refuses_permits_it_cannot_trust_and_permits_bound_elsewhere()
+    public void TheGateRefusesPermitsItCannotTrustAndPermitsBoundElsewhere()
     {
         string pin = new('c', 64);
         long expires = DateTimeOffset.UtcNow.AddMinutes(5).ToUnixTimeSeconds();
@@ -250,7 +249,7 @@ public sealed class AmtTests(AmtFirmware amt) : IClassFixture<AmtFirmware>
     }
 
     [Fact]
-    public void Kvm_keys_map_to_X11_key_symbols()
+    public void KvmKeysMapToX11KeySymbols()
     {
         var symbol = typeof(AmtKvmForm).GetMethod("Symbol", BindingFlags.NonPublic | BindingFlags.Static)!;
         uint Map(Keys key) => (uint)symbol.Invoke(null, [key])!;

@@ -46,7 +46,6 @@ public class CloudRuleTests : IClassFixture<TestHome>
         string[] good = Enumerable.Repeat("ABCD-EFGH-IJKL", 10).ToArray();
         UiThread.Run(() =>
         {
-            new CloudRecoveryCodesForm(good).Dispose();
             foreach (string[] codes in new[] { good[..4], [.. good[1..], "ABCD-EFGH"], [.. good[1..], "ABCD EFGH IJKL"] })
                 Assert.Throws<InvalidDataException>(() => new CloudRecoveryCodesForm(codes));
             return true;

@@ -41,11 +41,8 @@ public class CloudTests : IClassFixture<TestHome>
         return workspace;
     }
 
-    internal static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
     internal static Task Call(object owner, string name, params object[] args) =>
         (Task)owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance, null, args.Select(a => a.GetType()).ToArray(), null)!.Invoke(owner, args)!;
-    internal static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
-    internal static bool Press(Control parent, string text) { All(parent).OfType<Button>().First(b => b.Text.Replace("&", "") == text).PerformClick(); return true; }
     static bool IsBox(Form form) => form.GetType().Name.Contains("MessageBox");
 
     /// <summary>Keeps message box texts and presses the button (default: Yes where asked, else OK); other dialogs go to dialog.</summary>

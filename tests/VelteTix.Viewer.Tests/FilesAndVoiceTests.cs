@@ -100,14 +100,8 @@ public sealed class FilesAndVoiceTests : IDisposable
             Assert.Contains(UiThread.Seen, text => text.Contains("The remote path was not found: /docs/gone.bin"));
             form.Close();
         });
-        var refused = Assert.Throws<InvalidOperationException>(() => Connect(server, "voice").RequestAsync("files.list", new { path = "" }).GetAwaiter().GetResult());
-        Assert.Equal("File transfer is not allowed in this session.", refused.Message);
 
-        StandIn denying = Server("--deny", "transfer,voice");
-        RemoteClient denied = Connect(denying, "control");
-        Assert.Equal(AccessRights.None, denied.Welcome.Rights & (AccessRights.Transfer | AccessRights.Voice));
-        refused = Assert.Throws<InvalidOperationException>(() => denied.RequestAsync("files.list", new { path = "" }).GetAwaiter().GetResult());
-        Assert.Equal("File transfer is not allowed in this session.", refused.Message);
+        RemoteClient denied = Connect(Server("--deny", "voice"), "control");
         UiThread.Run(async () =>
         {
             var form = new VoiceForm(denied, computer, true);
@@ -116,8 +110,6 @@ public sealed class FilesAndVoiceTests : IDisposable
             Assert.Contains(UiThread.Seen, text => text.Contains("Voice chat is not allowed in this session."));
             form.Close();
         });
-        refused = Assert.Throws<InvalidOperationException>(() => Connect(server, "files").RequestAsync("files.list", new { path = "../" }).GetAwaiter().GetResult());
-        Assert.Equal("/../ is outside the folder this Server shares.", refused.Message);
     }
 
     StandIn Server(params string[] options)

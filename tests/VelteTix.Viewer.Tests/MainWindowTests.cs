@@ -31,25 +31,13 @@ public sealed class MainWindowTests : IClassFixture<TestHome>
 
     public MainWindowTests() => TestHome.Fresh();
 
-    internal static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
-
-    /// <summary>Presses a dialog's button; false when the dialog has none of that name (another test's dialog).</summary>
-    internal static bool Click(Form dialog, string text)
-    {
-        var button = All(dialog).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == text);
-        button?.PerformClick();
-        return button is not null;
-    }
-
     /// <summary>Answers a message box, noting what it said.</summary>
     private static Func<Form, bool> Box(Action<string> said) => box =>
     {
         if (box.GetType().Name != "MessageBoxForm") return false;
         said(UiThread.Said(box));
-        return Click(box, "OK");
+        return Press(box, "OK");
     };
-
-    /// <summary>The text of a Mono message box (it draws the text itself).</summary>
 
     private static ToolStripMenuItem Menu(Form form, params string[] path)
     {
@@ -97,13 +85,13 @@ public sealed class MainWindowTests : IClassFixture<TestHome>
         fields["connectionGroup"].Text = folder;
         fields["connectionUsername"].Text = "admin";
         fields["serverFingerprint"].Text = Pin;
-        return Click(dialog, "OK");
+        return Press(dialog, "OK");
     };
 
     private static Func<Form, bool> Answer(string button, string? text = null) => dialog =>
     {
         if (text is not null && dialog is TextPrompt) All(dialog).OfType<TextBox>().First().Text = text;
-        return (text is null || dialog is TextPrompt) && Click(dialog, button);
+        return (text is null || dialog is TextPrompt) && Press(dialog, button);
     };
 
     [Fact]
@@ -174,7 +162,7 @@ public sealed class MainWindowTests : IClassFixture<TestHome>
             var label = All(dialog).OfType<Label>().FirstOrDefault(l => l.Text == "File name:");
             if (label is null) return false;
             All(dialog).OfType<ComboBox>().OrderBy(c => Math.Abs(c.Top - label.Top)).First().Text = file;
-            return Click(dialog, dialog.Text == "Save As" ? "Save" : "Open");
+            return Press(dialog, dialog.Text == "Save As" ? "Save" : "Open");
         };
         With(form =>
         {
@@ -254,7 +242,7 @@ public sealed class MainWindowTests : IClassFixture<TestHome>
             {
                 if (All(dialog).OfType<ListBox>().FirstOrDefault() is not { } languages) return false;
                 languages.SelectedItem = "Deutsch";
-                return Click(dialog, "OK");
+                return Press(dialog, "OK");
             };
             Menu(form, "Help", "Language...").PerformClick();
             var german = (form.MainMenuStrip!.Items[0].Text, Tree(form).Nodes[0].Text, All(form).OfType<ComboBox>().First().Text);
@@ -295,7 +283,7 @@ public sealed class MainWindowTests : IClassFixture<TestHome>
         {
             Menu(form, "File", "Hide to tray").PerformClick();
             var hidden = form.Visible;
-            var tray = (ContextMenuStrip)typeof(MainForm).GetField("trayMenu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+            var tray = Field<ContextMenuStrip>(form, "trayMenu");
             tray.Items.Cast<ToolStripItem>().First(i => i.Text == "Open Viewer").PerformClick();
             return (hidden, form.Visible, tray.Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray());
         });
@@ -369,7 +357,7 @@ public sealed class MainWindowTests : IClassFixture<TestHome>
             Menu(form, "Help", "Open log").PerformClick();
             return said;
         });
-        Assert.Equal(2, errors.Count);
+        Assert.Equal(["Unmanaged activation is not supported", "Cannot find the specified file"], errors);
         Assert.True(File.Exists(Path.Combine(AppFiles.Root, "sessions.log")));
     }
 }

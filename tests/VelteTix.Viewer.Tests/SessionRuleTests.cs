@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Reflection;
 using System.Security.Authentication;
 using VelteTix.Viewer;
 
@@ -7,19 +6,17 @@ namespace VelteTix.Viewer.Tests;
 
 public class SessionRuleTests
 {
-    static Login Access(string password = "pw1") => new("ann", password, "control", 1, "zalderen", false, "permit", "key", null, false);
-
     [Fact]
     public async Task FingerprintMismatchIsRefused()
     {
         using StandIn server = SessionTests.StartServer(out Computer computer);
         RemoteClient client = new();
-        var changed = await Assert.ThrowsAsync<AuthenticationException>(() => client.ConnectAsync(computer.Host, computer.Port, new string('A', 64), Access()));
+        var changed = await Assert.ThrowsAsync<AuthenticationException>(() => client.ConnectAsync(computer.Host, computer.Port, new string('A', 64), Access("control")));
         Assert.Contains("identity changed", changed.Message);
-        await Assert.ThrowsAsync<ArgumentException>(() => new RemoteClient().ConnectAsync(computer.Host, computer.Port, "12:34", Access()));
+        await Assert.ThrowsAsync<ArgumentException>(() => new RemoteClient().ConnectAsync(computer.Host, computer.Port, "12:34", Access("control")));
         Assert.False(client.IsConnected);
         RemoteClient pinned = new();
-        await pinned.ConnectAsync(computer.Host, computer.Port, string.Join(":", Enumerable.Range(0, 32).Select(i => computer.Fingerprint.Substring(i * 2, 2))).ToLowerInvariant(), Access());
+        await pinned.ConnectAsync(computer.Host, computer.Port, string.Join(":", Enumerable.Range(0, 32).Select(i => computer.Fingerprint.Substring(i * 2, 2))).ToLowerInvariant(), Access("control"));
         Assert.True(pinned.IsConnected);
         await pinned.DisposeAsync();
     }
@@ -68,7 +65,7 @@ public class SessionRuleTests
 
     static List<InputEvent> Pending(DesktopInputQueue queue)
     {
-        var pending = (LinkedList<InputEvent>)typeof(DesktopInputQueue).GetField("pending", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(queue)!;
+        var pending = Field<LinkedList<InputEvent>>(queue, "pending");
         return [.. pending];
     }
 
@@ -124,14 +121,14 @@ public class SessionRuleTests
             using TerminalCanvas canvas = new() { Size = new Size(900, 540) };
             canvas.Feed("hello world\r\n\u001b[31mred\u001b[0m line\u001b[1;7Hthere\u001b]0;title\u0007");
             canvas.Feed("\u001b7\u001b[3;1Hthird\u001b8!\r\n\u001b[2Aab\u001b[K\u001b[5;3Hz\u001b[4Gq\u001b[1Dw");
-            return ((string[])typeof(TerminalCanvas).GetField("lines", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(canvas)!).Take(5).ToArray();
+            return Field<string[]>(canvas, "lines").Take(5).ToArray();
         });
         Assert.Equal(["ab", "red line", "third", "", "  zw"], lines);
         var cleared = UiThread.Run(() =>
         {
             using TerminalCanvas canvas = new() { Size = new Size(900, 540) };
             canvas.Feed("one\r\ntwo\u001b[2J\u001b[Hx\u001b[?1049hy");
-            return ((string[])typeof(TerminalCanvas).GetField("lines", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(canvas)!).Take(2).ToArray();
+            return Field<string[]>(canvas, "lines").Take(2).ToArray();
         });
         Assert.Equal(["y", ""], cleared);
     }

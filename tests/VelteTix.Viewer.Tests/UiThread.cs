@@ -89,3 +89,22 @@ internal static class UiThread
         }
     }
 }
+
+/// <summary>What the test classes share (imported into every test file).</summary>
+internal static class Helpers
+{
+    internal static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+
+    /// <summary>Presses a button by its text; false when there is none (another test's dialog).</summary>
+    internal static bool Press(Control parent, string text)
+    {
+        var button = All(parent).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == text);
+        button?.PerformClick();
+        return button is not null;
+    }
+
+    internal static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(owner)!;
+
+    /// <summary>The Server stand-in's login as the tests start it.</summary>
+    internal static Login Access(string mode, string password = "pw1") => new("ann", password, mode, 1, "zalderen", false, "permit", "key", null, false);
+}

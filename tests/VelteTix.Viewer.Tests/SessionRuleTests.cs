@@ -49,6 +49,7 @@ public class SessionRuleTests
         Assert.Throws<InvalidDataException>(() => Apply(Region(8, 6, 0, 0, 2, 2, 0xFF0000FF, false)));
         Assert.Throws<InvalidDataException>(() => Apply(Region(8, 6, 0, 0, 4, 6, 0xFF0000FF, true)));
         Apply(Region(8, 6, 0, 0, 8, 6, 0xFF0000FF, true));
+        Assert.Contains("outside its picture", Assert.Throws<InvalidDataException>(() => Apply(Region(8, 6, int.MaxValue, 0, 2, 2, 0xFFFF0000, false, 0))).Message);
         Apply(Region(8, 6, 2, 3, 3, 2, 0xFF00FF00, false));
         Assert.Throws<InvalidDataException>(() => Apply(Region(8, 6, 6, 5, 3, 2, 0xFFFF0000, false)));
         Assert.Throws<InvalidDataException>(() => Apply(Region(8, 6, 0, 0, 2, 2, 0xFFFF0000, false, 3)));

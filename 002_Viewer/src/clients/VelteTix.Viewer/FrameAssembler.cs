@@ -13,7 +13,7 @@ internal sealed class FrameAssembler : IDisposable
     public void Apply(FrameInfo info, byte[] bytes)
     {
         if (info.Width is <= 0 or > 16384 || info.Height is <= 0 or > 16384 || info.RegionWidth <= 0 || info.RegionHeight <= 0 ||
-            info.X < 0 || info.Y < 0 || info.X + info.RegionWidth > info.Width || info.Y + info.RegionHeight > info.Height)
+            info.X < 0 || info.Y < 0 || info.X > info.Width - info.RegionWidth || info.Y > info.Height - info.RegionHeight)
             throw new InvalidDataException("The remote computer sent a frame outside its picture.");
         if (info.KeyFrame && (info.X != 0 || info.Y != 0 || info.RegionWidth != info.Width || info.RegionHeight != info.Height))
             throw new InvalidDataException("A key frame must cover the whole picture.");

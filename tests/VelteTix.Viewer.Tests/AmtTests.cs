@@ -174,6 +174,9 @@ public sealed class AmtTests(AmtStandIn amt) : IClassFixture<AmtStandIn>
         await Printed("KVM key 0x61 up");
         Raise("OnKeyDown", new KeyEventArgs(Keys.Enter));
         await Printed("KVM key 0xff0d down");
+        Raise("OnKeyDown", new KeyEventArgs(Keys.ControlKey));
+        Raise("OnKeyPress", new KeyPressEventArgs('\x03'));
+        await Printed("KVM key 0x63 up");
         kvm.Close();
         window.Form.Close();
     });

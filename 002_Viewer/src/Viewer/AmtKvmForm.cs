@@ -101,8 +101,9 @@ sealed class AmtKvmForm : Form
         };
         canvas.KeyPress += async (_, e) =>
         {
-            if (char.IsControl(e.KeyChar)) return;
-            uint key = e.KeyChar > '\u00ff' ? 0x01000000u | e.KeyChar : e.KeyChar;
+            char typed = e.KeyChar < ' ' && held.Contains(0xffe3) ? char.ToLowerInvariant((char)(e.KeyChar + '@')) : e.KeyChar;
+            if (char.IsControl(typed)) return;
+            uint key = typed > '\u00ff' ? 0x01000000u | typed : typed;
             e.Handled = true;
             await Safe(() => kvm.KeyAsync(key, true));
             await Safe(() => kvm.KeyAsync(key, false));

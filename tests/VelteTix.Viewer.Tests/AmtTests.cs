@@ -158,6 +158,16 @@ public sealed class AmtTests(AmtStandIn amt) : IClassFixture<AmtStandIn>
     });
 
     [Fact]
+    public async Task AManagementConnectionThatDroppedIsOpenedAgain()
+    {
+        using var management = new AmtManagement("127.0.0.1", amt.Port, amt.Fingerprint, "admin", "PW");
+        await management.InformationAsync();
+        Field<Stream>(management, "stream").Dispose();
+        await Assert.ThrowsAnyAsync<Exception>(() => management.InformationAsync());
+        Assert.Contains("Manufacturer: VelteTix AMT stand-in", await management.InformationAsync());
+    }
+
+    [Fact]
     public void OpenKvmShowsTheFirmwareScreenAndCarriesPointerAndKeys() => UiThread.Run(async () =>
     {
         var window = Open();

@@ -93,10 +93,15 @@ sealed class AmtManagement(string host, int port, string fingerprint, string use
             var request = new StringBuilder($"POST /wsman HTTP/1.1\r\nHost: {host}:{port}\r\nContent-Type: application/soap+xml; charset=utf-8\r\nContent-Length: {content.Length}\r\n");
             if (challenge is not null) request.Append("Authorization: ").Append(Authorization()).Append("\r\n");
             var head = Encoding.ASCII.GetBytes(request.Append("\r\n").ToString());
-            await stream.WriteAsync(head, 0, head.Length);
-            await stream.WriteAsync(content, 0, content.Length);
-            await stream.FlushAsync();
-            var (status, headers, reply) = await ReadResponseAsync(stream);
+            int status; Dictionary<string, string> headers; byte[] reply;
+            try
+            {
+                await stream.WriteAsync(head, 0, head.Length);
+                await stream.WriteAsync(content, 0, content.Length);
+                await stream.FlushAsync();
+                (status, headers, reply) = await ReadResponseAsync(stream);
+            }
+            catch { stream.Dispose(); stream = null; throw; }
             if (headers.TryGetValue("connection", out var connection) && connection.Equals("close", StringComparison.OrdinalIgnoreCase)) { stream.Dispose(); stream = null; }
             if (status == 401)
             {

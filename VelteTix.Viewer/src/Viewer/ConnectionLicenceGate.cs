@@ -17,7 +17,7 @@ public interface IConnectionLicenceGate
 /// </summary>
 public sealed class ConnectionLicenceGate : IConnectionLicenceGate
 {
-    // The vendor key: UpdateReleaseKey.PublicKeyBase64 (001_VelteTixServer/src/Tools/AdminUpdater/PackageVerification.cs).
+    // The vendor key: UpdateReleaseKey.PublicKeyBase64 (VelteTix.Updater/src/Updates/PackageVerification.cs).
     private const string VendorKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEdoPcT/uSsiZAJXufdWNn9AJnjnguGVOBA1QUr2Ew2gntZEI7Tt8K2cIoT6BWwMI/dSFdQQ40TbVd7tbivdd4Jg==";
     private static readonly AsymmetricKeyParameter Key = PublicKeyFactory.CreateKey(Convert.FromBase64String(VendorKey));
 

@@ -6,7 +6,7 @@ using VelteTix.Shared.Localization;
 
 namespace VelteTix.Viewer;
 
-public sealed class AmtForm : System.Windows.Forms.Form {
+public sealed class AmtForm : Form {
 	public AmtForm(Computer computer,Action save,Action<Form,string,string>? registerSession=null) {
 		NativeUi.Setup(this,computer.Name + " — Intel AMT",590,470,true);
 		Controls.Add(NativeUi.Label("Intel AMT firmware connection (requires provisioned vPro hardware)",15,15,560,22));
@@ -38,7 +38,7 @@ public sealed class AmtForm : System.Windows.Forms.Form {
 			computer.AmtFingerprint=fingerprintText; computer.AmtUsername=user.Text.Trim(); save(); return true; }
 			catch(Exception ex) { NativeUi.Error(this,ex); return false; }}
 		async Task Power(int state) {
-			if(!Save() || UiText.Message(this,UiText.F("Send this hardware power command to {0}?",computer.AmtHost),"Confirm Intel AMT operation",System.Windows.Forms.MessageBoxButtons.YesNo,System.Windows.Forms.MessageBoxIcon.Warning,System.Windows.Forms.MessageBoxDefaultButton.Button1)!=System.Windows.Forms.DialogResult.Yes) return;
+			if(!Save() || UiText.Message(this,UiText.F("Send this hardware power command to {0}?",computer.AmtHost),"Confirm Intel AMT operation",MessageBoxButtons.YesNo,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button1)!=DialogResult.Yes) return;
 			try { using var management=new AmtManagement(computer.AmtHost,computer.AmtPort,computer.AmtFingerprint,computer.AmtUsername,password.Text); await management.PowerAsync(state); status.Text="The firmware accepted the power operation."; }
 			catch(Exception ex) { status.Text=UiText.T(ex.Message); }
 		}
@@ -47,7 +47,7 @@ public sealed class AmtForm : System.Windows.Forms.Form {
 		Controls.Add(NativeUi.Button("Reset",231,370,90,async(_,_)=>await Power(10)));
 		Controls.Add(NativeUi.Button("BIOS next boot",329,370,130,async(_,_)=>{ if(!Save())return; try{using var management=new AmtManagement(computer.AmtHost,computer.AmtPort,computer.AmtFingerprint,computer.AmtUsername,password.Text);await management.BootBiosAsync(); status.Text="BIOS setup selected for the next boot. Reset separately when ready."; }catch(Exception ex){status.Text=UiText.T(ex.Message);} }));
 		Controls.Add(NativeUi.Button("Open KVM",15,420,100,async(_,_)=>{ if(!Save())return; try { var kvm=new AmtKvmForm(computer,password.Text); registerSession?.Invoke(kvm,computer.Name,"Intel AMT KVM"); kvm.Show(); await kvm.Connect(); } catch(Exception ex){ NativeUi.Error(this,ex); }}));
-		Controls.Add(NativeUi.Button("Information",123,420,100,async(_,_)=>{ if(!Save())return; try{using var management=new AmtManagement(computer.AmtHost,computer.AmtPort,computer.AmtFingerprint,computer.AmtUsername,password.Text);UiText.Message(this,await management.InformationAsync(),"Intel AMT system information",System.Windows.Forms.MessageBoxButtons.OK,System.Windows.Forms.MessageBoxIcon.Information,System.Windows.Forms.MessageBoxDefaultButton.Button1);}catch(Exception ex){status.Text=UiText.T(ex.Message);} }));
+		Controls.Add(NativeUi.Button("Information",123,420,100,async(_,_)=>{ if(!Save())return; try{using var management=new AmtManagement(computer.AmtHost,computer.AmtPort,computer.AmtFingerprint,computer.AmtUsername,password.Text);UiText.Message(this,await management.InformationAsync(),"Intel AMT system information",MessageBoxButtons.OK,MessageBoxIcon.Information,MessageBoxDefaultButton.Button1);}catch(Exception ex){status.Text=UiText.T(ex.Message);} }));
 		Controls.Add(NativeUi.Button("Boot image...",231,420,90,(_,_)=>{ if(!Save())return; var storage=new AmtStorageForm(computer,password.Text); registerSession?.Invoke(storage,computer.Name,"Intel AMT storage"); storage.Show(); }));
 		Controls.Add(NativeUi.Button("Save settings",329,420,130,(_,_)=>{ if(Save()) status.Text="Firmware settings saved. The password is not stored."; }));
 		var close=NativeUi.Button("Close",478,420,92,(_,_)=>Close());

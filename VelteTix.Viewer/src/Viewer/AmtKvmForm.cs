@@ -22,10 +22,10 @@ sealed class AmtKvmForm : Form
         var fullscreen = new ToolStripButton("Full screen");
         fullscreen.Click += (_, _) =>
         {
-            bool windowed = FormBorderStyle == FormBorderStyle.None;
+            bool full = FormBorderStyle == FormBorderStyle.None;
             WindowState = FormWindowState.Normal;
-            FormBorderStyle = windowed ? FormBorderStyle.Sizable : FormBorderStyle.None;
-            WindowState = windowed ? FormWindowState.Normal : FormWindowState.Maximized;
+            FormBorderStyle = full ? FormBorderStyle.Sizable : FormBorderStyle.None;
+            WindowState = full ? FormWindowState.Normal : FormWindowState.Maximized;
         };
         tools.Items.Add(fullscreen);
         var cad = new ToolStripButton("Ctrl+Alt+Del");

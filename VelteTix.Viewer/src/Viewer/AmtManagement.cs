@@ -19,7 +19,7 @@ sealed class AmtManagement(string host, int port, string fingerprint, string use
     private const string BootConfiguration = "Intel(r) AMT: Boot Configuration 0";
     private Stream? stream;
     private string? challenge;
-    private int count;
+    private int nonceCount;
 
     public Task PowerAsync(int state) => InvokeAsync("CIM_PowerManagementService", "RequestPowerStateChange",
         Selectors(("CreationClassName", "CIM_PowerManagementService"), ("Name", "Intel(r) AMT Power Management Service"), ("SystemCreationClassName", "CIM_ComputerSystem"), ("SystemName", "Intel(r) AMT")),
@@ -109,7 +109,7 @@ sealed class AmtManagement(string host, int port, string fingerprint, string use
                 bool stale = offered?.IndexOf("stale=\"true\"", StringComparison.OrdinalIgnoreCase) >= 0;
                 if (offered is null || !offered.StartsWith("Digest ", StringComparison.OrdinalIgnoreCase) || attempt > 2 || challenge is not null && !stale)
                     throw new UnauthorizedAccessException("The firmware refused the user name or password.");
-                challenge = offered; count = 0;
+                challenge = offered; nonceCount = 0;
                 continue;
             }
             XElement? soap = null;
@@ -126,13 +126,13 @@ sealed class AmtManagement(string host, int port, string fingerprint, string use
     {
         var args = AmtWire.Parameters(challenge!.Substring(7));
         args.TryGetValue("realm", out var realm); args.TryGetValue("nonce", out var nonce);
-        string nc = (++count).ToString("x8"), cnonce = Guid.NewGuid().ToString("N");
+        string nc = (++nonceCount).ToString("x8"), cnonce = Guid.NewGuid().ToString("N");
         string response = AmtWire.Digest(user, password, realm ?? "", "POST", "/wsman", nonce ?? "", nc, cnonce, "auth");
         return $"Digest username=\"{user}\", realm=\"{realm}\", nonce=\"{nonce}\", uri=\"/wsman\", qop=auth, nc={nc}, cnonce=\"{cnonce}\", response=\"{response}\"" +
             (args.TryGetValue("opaque", out var opaque) ? $", opaque=\"{opaque}\"" : "");
     }
 
-    private static async Task<(int, Dictionary<string, string>, byte[])> ReadResponseAsync(Stream stream)
+    private static async Task<(int Status, Dictionary<string, string> Headers, byte[] Body)> ReadResponseAsync(Stream stream)
     {
         var statusLine = (await AmtWire.ReadLineAsync(stream)).Split(' ');
         if (statusLine.Length < 2 || !statusLine[0].StartsWith("HTTP/") || !int.TryParse(statusLine[1], out int status))
@@ -178,7 +178,7 @@ static class AmtWire
             if (reply[0] != 0x11 || reply[1] != 0) throw new IOException("The firmware refused the redirection session (busy or not enabled).");
             await ReadExactAsync(stream, reply[12]);
             string realm = "", nonce = "", qop = "";
-            for (int attempt = 0; ; attempt++)
+            while (true)
             {
                 const string uri = "/RedirectionService";
                 bool known = realm.Length > 0;

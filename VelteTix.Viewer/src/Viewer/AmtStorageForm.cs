@@ -1,3 +1,5 @@
+using VelteTix.Shared.Localization;
+
 namespace VelteTix.Viewer;
 
 sealed class AmtStorageForm : Form
@@ -15,8 +17,8 @@ sealed class AmtStorageForm : Form
 	{
 		this.computer = computer;
 		this.password = password;
-		NativeUi.Setup(this, VelteTix.Shared.Localization.UiText.F("{0} — Intel AMT image redirection", computer.Name), 590, 310, true);
-		VelteTix.Shared.Localization.UiText.BindText(this, () => VelteTix.Shared.Localization.UiText.F("{0} — Intel AMT image redirection", computer.Name));
+		NativeUi.Setup(this, UiText.F("{0} — Intel AMT image redirection", computer.Name), 590, 310, true);
+		UiText.BindText(this, () => UiText.F("{0} — Intel AMT image redirection", computer.Name));
 		Controls.Add(NativeUi.Label("Local boot image:", 15, 22, 560, 22));
 		image = new TextBox { Bounds = new Rectangle(15, 52, 445, 26), ReadOnly = true };
 		Controls.Add(image);
@@ -45,7 +47,7 @@ sealed class AmtStorageForm : Form
 			{
 				storage = new AmtStorage(image.Text, floppy.Checked);
 				storage.Status += text => { if (!closing && IsHandleCreated) BeginInvoke(() => status.Text = text); };
-				storage.Progress += bytes => { if (!closing && IsHandleCreated) BeginInvoke(() => status.Text = VelteTix.Shared.Localization.UiText.F("Serving image: {0:N0} bytes read by firmware. Keep this window open.", bytes)); };
+				storage.Progress += bytes => { if (!closing && IsHandleCreated) BeginInvoke(() => status.Text = UiText.F("Serving image: {0:N0} bytes read by firmware. Keep this window open.", bytes)); };
 				await storage.ConnectAsync(computer.AmtHost, computer.AmtKvmPort, computer.AmtFingerprint, computer.AmtUsername, password);
 				start.Text = "Stop redirection";
 				boot.Enabled = true;
@@ -53,7 +55,7 @@ sealed class AmtStorageForm : Form
 			}
 			catch (Exception error)
 			{
-				status.Text = VelteTix.Shared.Localization.UiText.T(error.Message);
+				status.Text = UiText.T(error.Message);
 				await Stop();
 			}
 		});
@@ -65,7 +67,7 @@ sealed class AmtStorageForm : Form
 				await management.BootImageAsync(floppy.Checked);
 				status.Text = "Image selected for the next boot. Reset/power-on separately; keep redirection running.";
 			}
-			catch (Exception error) { status.Text = VelteTix.Shared.Localization.UiText.T(error.Message); }
+			catch (Exception error) { status.Text = UiText.T(error.Message); }
 		});
 		boot.Enabled = false;
 		Controls.Add(start);

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using VelteTix.Shared.Localization;
 
 namespace VelteTix.Viewer;
 
@@ -10,16 +11,16 @@ public sealed class ChatForm : Form
 	public ChatForm(RemoteClient client, Computer computer, bool owns)
 	{
 		this.client = client;
-		NativeUi.Setup(this, VelteTix.Shared.Localization.UiText.F("{0} — Text Chat — VelteTix", computer.Name), 640, 430, false);
-		VelteTix.Shared.Localization.UiText.BindText(this, () => VelteTix.Shared.Localization.UiText.F("{0} — Text Chat — VelteTix", computer.Name));
-		history = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Color.White }; VelteTix.Shared.Localization.UiText.MarkLocalizedProse(history);
+		NativeUi.Setup(this, UiText.F("{0} — Text Chat — VelteTix", computer.Name), 640, 430, false);
+		UiText.BindText(this, () => UiText.F("{0} — Text Chat — VelteTix", computer.Name));
+		history = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Color.White }; UiText.MarkLocalizedProse(history);
 		var send = new Button { Text = "Send", Dock = DockStyle.Right, Width = 90 };
-		input = new TextBox { Dock = DockStyle.Fill, MaxLength = 4000 }; VelteTix.Shared.Localization.UiText.MarkLocalizedProse(input);
+		input = new TextBox { Dock = DockStyle.Fill, MaxLength = 4000 }; UiText.MarkLocalizedProse(input);
 		var bar = new Panel { Dock = DockStyle.Bottom, Height = 45, Padding = new Padding(7) };
 		bar.Controls.Add(input); bar.Controls.Add(send);
 		Controls.Add(history); Controls.Add(bar);
 		send.Click += async (_, _) => await Send(); input.KeyDown += async (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; await Send(); } };
-		history.AppendText(VelteTix.Shared.Localization.UiText.T("Connected to ") + computer.Endpoint + VelteTix.Shared.Localization.UiText.T(". TLS encrypted.") + Environment.NewLine);
+		history.AppendText(UiText.T("Connected to ") + computer.Endpoint + UiText.T(". TLS encrypted.") + Environment.NewLine);
 		client.Event += OnEvent;
 		FormClosed += async (_, _) => { closed = true; client.Event -= OnEvent; if (owns) await client.DisposeAsync(); };
 	}
@@ -29,11 +30,11 @@ public sealed class ChatForm : Form
 		string text = input.Text.Trim();
 		if (text.Length == 0)
 			return;
-		try { await client.SendAsync("chat", new { text }); history.AppendText(VelteTix.Shared.Localization.UiText.F("You: {0}", text) + Environment.NewLine); input.Clear(); }
+		try { await client.SendAsync("chat", new { text }); history.AppendText(UiText.F("You: {0}", text) + Environment.NewLine); input.Clear(); }
 		catch (Exception error) { NativeUi.Error(this, error); }
 	}
 
-	void OnEvent(Remote.Message message)
+	void OnEvent(Message message)
 	{
 		if (closed || message.Type != "chat")
 			return;

@@ -76,7 +76,7 @@ public static class NativeUi
                 for (var row = 0; row < 3; row++) { g.FillRectangle(pen.Brush, R(1.5f, 3 + row * 4, 2, 2)); Line(5, 4 + row * 4, 14.5f, 4 + row * 4); }
                 break;
             case "view" or "control" or "computer":
-                g.FillRectangle(fill, R(1.5f, 2, 13, 9)); g.DrawRectangle(pen, R(1.5f, 2, 13, 9).X, 2 * u, 13 * u, 9 * u);
+                g.FillRectangle(fill, R(1.5f, 2, 13, 9)); g.DrawRectangle(pen, 1.5f * u, 2 * u, 13 * u, 9 * u);
                 Line(8, 11, 8, 13.5f); Line(4.5f, 14, 11.5f, 14);
                 if (kind == "control") { Line(6, 5, 10, 8); Line(6, 5, 6.5f, 9); }
                 break;

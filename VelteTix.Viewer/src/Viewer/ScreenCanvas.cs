@@ -43,7 +43,7 @@ internal sealed class ScreenCanvas : Control
     {
         lock (FrameLock)
         {
-            if (Surface is not null && Normalize(point) is var coords && coords.HasValue)
+            if (Surface is not null && Normalize(point) is var coords and not null)
                 return (Surface, new AnnotationPoint((float)coords.Value.X, (float)coords.Value.Y));
             return null;
         }
@@ -53,7 +53,7 @@ internal sealed class ScreenCanvas : Control
         base.OnPaint(e);
         lock (FrameLock)
         {
-            if (Frame is null) { TextRenderer.DrawText(e.Graphics, UiText.T(@"Waiting for remote screen..."), Font, ClientRectangle, Color.Silver, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter); return; }
+            if (Frame is null) { TextRenderer.DrawText(e.Graphics, UiText.T("Waiting for remote screen..."), Font, ClientRectangle, Color.Silver, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter); return; }
             var destination = Destination();
             e.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBilinear;
             e.Graphics.DrawImage(Frame, destination);
@@ -65,7 +65,7 @@ internal sealed class ScreenCanvas : Control
 /// Low-level keyboard hook that forwards the Windows key, Alt combinations and Ctrl+Escape to the remote session.
 internal sealed class KeyboardCapture : IDisposable
 {
-    private const int Hc = 0, Idown = 0x100, Isys = 0x104, UpMessage = 0x101, Usys = 0x105;
+    private const int HcAction = 0, WmKeyDown = 0x100, WmSysKeyDown = 0x104, WmKeyUp = 0x101, WmSysKeyUp = 0x105;
     private const uint Injected = 0x10, Alt = 0x20;
     [DllImport("user32.dll", SetLastError = true)] private static extern nint SetWindowsHookEx(int kind, Hook callback, nint module, uint thread);
     [DllImport("user32.dll")] private static extern nint CallNextHookEx(nint hook, int code, nint message, nint data);
@@ -78,13 +78,13 @@ internal sealed class KeyboardCapture : IDisposable
     {
         callback = (code, message, pointer) =>
         {
-            if (code >= Hc && active())
+            if (code >= HcAction && active())
             {
                 var data = Marshal.PtrToStructure<KeyData>(pointer);
                 if ((data.Flags & Injected) == 0)
                 {
-                    var down = message == Idown || message == Isys;
-                    var up = message == UpMessage || message == Usys;
+                    var down = message == WmKeyDown || message == WmSysKeyDown;
+                    var up = message == WmKeyUp || message == WmSysKeyUp;
                     var windows = data.Key is 0x5b or 0x5c;
                     if ((windows || windowsDown || (data.Flags & Alt) != 0 && data.Key is 0x9 or 0x1b or 0x73 || data.Key == 0x1b && GetAsyncKeyState(0x11) < 0) && (down || up))
                     {

@@ -80,7 +80,7 @@ internal sealed class TerminalCanvas : Control
     }
     private void Csi(char command, string raw)
     {
-        var private_ = raw.StartsWith('?');
+        var privateMode = raw.StartsWith('?');
         var parts = raw.TrimStart('?').Split(';');
         int Param(int index, int fallback = 1) => index < parts.Length && int.TryParse(parts[index], out var value) ? value : fallback;
         switch (command)
@@ -94,12 +94,11 @@ internal sealed class TerminalCanvas : Control
             case 'H':
             case 'f': y = Math.Clamp(Param(0) - 1, 0, Rows - 1); x = Math.Clamp(Param(1) - 1, 0, Columns - 1); break;
             case 'J':
-                var j = Param(0, 0);
-                if (j is 2 or 3) Array.Fill(lines, "");
+                if (Param(0, 0) is 2 or 3) Array.Fill(lines, "");
                 else { lines[y] = lines[y][..Math.Min(x, lines[y].Length)]; for (var i = y + 1; i < Rows; i++) lines[i] = ""; }
                 break;
             case 'K': lines[y] = Param(0, 0) == 2 ? "" : lines[y][..Math.Min(x, lines[y].Length)]; break;
-            case 'h' or 'l' when private_ && Param(0) == 1049 || private_ && Param(0) == 47: Array.Fill(lines, ""); y = x = 0; break;
+            case 'h' or 'l' when privateMode && Param(0) is 1049 or 47: Array.Fill(lines, ""); y = x = 0; break;
             case 's': savedX = x; savedY = y; break;
             case 'u': x = savedX; y = savedY; break;
         }

@@ -10,7 +10,7 @@ public sealed class DesktopForm : Form {
     const int WmClipboardUpdate = 0x031D;
 
     readonly RemoteClient client; readonly Computer computer; readonly ScreenCanvas canvas = new() { Dock = DockStyle.Fill }; readonly Panel scroll = new() { Dock = DockStyle.Fill, AutoScroll = true };
-    readonly ToolStripStatusLabel status = new() { Spring = true, TextAlign = System.Drawing.ContentAlignment.MiddleLeft }, supportCharge = new() { Visible = false };
+    readonly ToolStripStatusLabel status = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft }, supportCharge = new() { Visible = false };
     readonly FrameAssembler assembler = new(); readonly DesktopInputQueue inputs = new(256); int inputFailed;
     int displayQueued; long frameVersion; volatile bool clipboardSync = false;
     readonly HashSet<int> virtualKeys = []; string clipboardSeen = ""; DateTime lastMove; readonly ToolStripButton sync, fullKeyboard, fit; readonly ToolStripComboBox monitors, quality, colors; KeyboardCapture? keyboard;
@@ -27,15 +27,15 @@ public sealed class DesktopForm : Form {
         this.client = client; this.computer = computer; control = mode == "control"; NativeUi.Setup(this, UiText.F("{0} — {1} — VelteTix", computer.Name, UiText.T(control ? "Full Control" : "View Only")), 1100, 720, false);
         UiText.BindText(this, () => UiText.F("{0} — {1} — VelteTix", computer.Name, UiText.T(control ? "Full Control" : "View Only"))); MinimumSize = new(660, 430); UiText.PreventMirroring(this); UiText.KeepLeftToRight(scroll); UiText.KeepLeftToRight(canvas);
         ToolStrip toolbar = new() { GripStyle = ToolStripGripStyle.Hidden, RenderMode = ToolStripRenderMode.System, ImageScalingSize = new(20, 20) };
-        Action("Full screen", "view", (_, _) => { bool full = FormBorderStyle == FormBorderStyle.None; WindowState = FormWindowState.Normal; FormBorderStyle = full ? FormBorderStyle.Sizable : FormBorderStyle.None; WindowState = full ? FormWindowState.Normal : FormWindowState.Maximized; }, true);
-        fit = Action("Scale to fit", "view", async (_, _) => { canvas.ScaleToFit = fit.Checked; LayoutCanvas(); await UpdateOptions(); }, true); fit.CheckOnClick = true; fit.Checked = computer.FitToWindow; canvas.ScaleToFit = fit.Checked;
-        Action("Files", "files", (_, _) => ShowTool(new FileTransferForm(client, computer, false), "files"), control && Right(AccessRights.Transfer));
-        Action("Chat", "chat", (_, _) => ShowTool(new ChatForm(client, computer, false), "chat"), Right(AccessRights.Chat));
-        Action("Terminal", "terminal", (_, _) => ShowTool(new TerminalForm(client, computer, false), "terminal"), control && Right(AccessRights.RemoteShell));
-        Action("Voice", "voice", (_, _) => ShowTool(new VoiceForm(client, computer, false), "voice"), control && Right(AccessRights.Voice));
-        Action("Ctrl+Alt+Del", "control", async (_, _) => { try { await client.RequestAsync("sas"); } catch (Exception error) { NativeUi.Error(this, error); } }, control && Right(AccessRights.Sas));
-        fullKeyboard = Action("Full keyboard", "control", (_, _) => { }, true); fullKeyboard.CheckOnClick = true; fullKeyboard.Enabled = control; fullKeyboard.Checked = computer.FullKeyboard;
-        sync = Action("Sync clipboard", "message", async (_, _) => { await PushClipboard(); await UpdateOptions(); }, control && Right(AccessRights.ClipboardSync)); sync.CheckOnClick = true; sync.Checked = computer.SyncClipboard && sync.Enabled;
+        AddButton("Full screen", "view", (_, _) => { bool full = FormBorderStyle == FormBorderStyle.None; WindowState = FormWindowState.Normal; FormBorderStyle = full ? FormBorderStyle.Sizable : FormBorderStyle.None; WindowState = full ? FormWindowState.Normal : FormWindowState.Maximized; }, true);
+        fit = AddButton("Scale to fit", "view", async (_, _) => { canvas.ScaleToFit = fit.Checked; LayoutCanvas(); await UpdateOptions(); }, true); fit.CheckOnClick = true; fit.Checked = computer.FitToWindow; canvas.ScaleToFit = fit.Checked;
+        AddButton("Files", "files", (_, _) => ShowTool(new FileTransferForm(client, computer, false), "files"), control && Right(AccessRights.Transfer));
+        AddButton("Chat", "chat", (_, _) => ShowTool(new ChatForm(client, computer, false), "chat"), Right(AccessRights.Chat));
+        AddButton("Terminal", "terminal", (_, _) => ShowTool(new TerminalForm(client, computer, false), "terminal"), control && Right(AccessRights.RemoteShell));
+        AddButton("Voice", "voice", (_, _) => ShowTool(new VoiceForm(client, computer, false), "voice"), control && Right(AccessRights.Voice));
+        AddButton("Ctrl+Alt+Del", "control", async (_, _) => { try { await client.RequestAsync("sas"); } catch (Exception error) { NativeUi.Error(this, error); } }, control && Right(AccessRights.Sas));
+        fullKeyboard = AddButton("Full keyboard", "control", (_, _) => { }, true); fullKeyboard.CheckOnClick = true; fullKeyboard.Enabled = control; fullKeyboard.Checked = computer.FullKeyboard;
+        sync = AddButton("Sync clipboard", "message", async (_, _) => { await PushClipboard(); await UpdateOptions(); }, control && Right(AccessRights.ClipboardSync)); sync.CheckOnClick = true; sync.Checked = computer.SyncClipboard && sync.Enabled;
         AddSupportMenu(toolbar);
         monitors = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 135 }; foreach (MonitorInfo monitor in client.Welcome.Monitors) monitors.Items.Add(monitor.Name); if (monitors.Items.Count > 0) monitors.SelectedIndex = 0;
         quality = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 115 }; quality.Items.AddRange(["Low bandwidth", "Balanced", "High quality"]); quality.SelectedIndex = computer.Quality <= 40 ? 0 : computer.Quality >= 85 ? 2 : 1;
@@ -44,11 +44,11 @@ public sealed class DesktopForm : Form {
         monitors.SelectedIndexChanged += async (_, _) => { if (!UiText.IsApplyingLanguage) await UpdateOptions(); }; quality.SelectedIndexChanged += async (_, _) => { if (!UiText.IsApplyingLanguage) await UpdateOptions(); }; colors.SelectedIndexChanged += async (_, _) => { if (!UiText.IsApplyingLanguage) await UpdateOptions(); };
         StatusStrip strip = new(); status.Text = UiText.F("{0} | TLS encrypted | {1}", computer.Endpoint, UiText.T(control ? "Click remote screen to control. Click toolbar to release focus." : "View Only")); strip.Items.Add(status); strip.Items.Add(supportCharge);
         scroll.Controls.Add(canvas); Controls.Add(scroll); Controls.Add(toolbar); Controls.Add(strip);
-        canvas.MouseMove += (_, e) => { if (SupportMouseMove(e)) return; if (control && canvas.Focused && DateTime.UtcNow - lastMove > TimeSpan.FromMilliseconds(16) && canvas.Normalize(e.Location) is var p && p is not null) { lastMove = DateTime.UtcNow; Queue(new("move", p.Value.X, p.Value.Y, 0, false)); } };
-        canvas.MouseDown += (_, e) => { if (SupportMouseDown(e)) return; if (control && canvas.Normalize(e.Location) is var p && p is not null) { canvas.Focus(); canvas.Capture = true; Queue(new("button", p.Value.X, p.Value.Y, ButtonCode(e.Button), true)); } };
-        canvas.MouseUp += (_, e) => { if (SupportMouseUp(e)) return; if (!control) return; canvas.Capture = false; if (canvas.Normalize(e.Location) is var p && p is not null) Queue(new("button", p.Value.X, p.Value.Y, ButtonCode(e.Button), false)); else Release(); };
+        canvas.MouseMove += (_, e) => { if (SupportMouseMove(e)) return; if (control && canvas.Focused && DateTime.UtcNow - lastMove > TimeSpan.FromMilliseconds(16) && canvas.Normalize(e.Location) is var p and not null) { lastMove = DateTime.UtcNow; Queue(new("move", p.Value.X, p.Value.Y, 0, false)); } };
+        canvas.MouseDown += (_, e) => { if (SupportMouseDown(e)) return; if (control && canvas.Normalize(e.Location) is var p and not null) { canvas.Focus(); canvas.Capture = true; Queue(new("button", p.Value.X, p.Value.Y, ButtonCode(e.Button), true)); } };
+        canvas.MouseUp += (_, e) => { if (SupportMouseUp(e)) return; if (!control) return; canvas.Capture = false; if (canvas.Normalize(e.Location) is var p and not null) Queue(new("button", p.Value.X, p.Value.Y, ButtonCode(e.Button), false)); else Release(); };
         canvas.MouseWheel += (_, e) => { if (control && canvas.Focused) Queue(new("wheel", 0, 0, e.Delta)); };
-        canvas.KeyDown += (_, e) => { if (Annotating) { if (e.KeyCode == Keys.Escape) SelectTool(AnnotationTool.None); e.SuppressKeyPress = true; return; } if (!control) return; bool specific = e.Control || e.Alt || e.KeyCode is Keys.ShiftKey or Keys.ControlKey or Keys.Menu || e.KeyCode == Keys.CapsLock || e.KeyCode is Keys.NumLock or Keys.Scroll; bool navigation = e.KeyValue < 32 || (e.KeyCode is >= Keys.F1 and <= Keys.F24) || e.KeyCode is >= Keys.PageUp and <= Keys.Down || e.KeyCode is Keys.Insert or Keys.Delete; if (specific || navigation) { virtualKeys.Add(e.KeyValue); e.SuppressKeyPress = true; Queue(new("key", 0, 0, e.KeyValue, true)); } };
+        canvas.KeyDown += (_, e) => { if (Annotating) { if (e.KeyCode == Keys.Escape) SelectTool(AnnotationTool.None); e.SuppressKeyPress = true; return; } if (!control) return; bool specific = e.Control || e.Alt || e.KeyCode is Keys.ShiftKey or Keys.ControlKey or Keys.Menu or Keys.CapsLock or Keys.NumLock or Keys.Scroll; bool navigation = e.KeyValue < 32 || (e.KeyCode is >= Keys.F1 and <= Keys.F24) || e.KeyCode is >= Keys.PageUp and <= Keys.Down || e.KeyCode is Keys.Insert or Keys.Delete; if (specific || navigation) { virtualKeys.Add(e.KeyValue); e.SuppressKeyPress = true; Queue(new("key", 0, 0, e.KeyValue, true)); } };
         canvas.KeyUp += (_, e) => { if (control && virtualKeys.Remove(e.KeyValue)) { e.SuppressKeyPress = true; Queue(new("key", 0, 0, e.KeyValue, false)); } };
         canvas.KeyPress += (_, e) => { if (control && !char.IsControl(e.KeyChar)) { e.Handled = true; Queue(new("text", 0, 0, 0, false, e.KeyChar.ToString())); } };
         canvas.MouseCaptureChanged += (_, _) => { if (!canvas.Capture) CancelInkDraft(); }; canvas.LostFocus += (_, _) => Release(); Deactivate += (_, _) => Release(); VisibleChanged += (_, _) => { if (!Visible) Release(); };
@@ -57,7 +57,7 @@ public sealed class DesktopForm : Form {
 
         bool Right(AccessRights value) => (client.Welcome.Rights & value) != 0;
         void ShowTool(Form tool, string kind) { registerSession?.Invoke(tool, computer.Name, kind); tool.Show(this); }
-        ToolStripButton Action(string text, string glyph, EventHandler action, bool enabled = true) { ToolStripButton button = new(text, NativeUi.Glyph(glyph, 20)) { Enabled = enabled }; button.Click += action; toolbar.Items.Add(button); return button; }
+        ToolStripButton AddButton(string text, string glyph, EventHandler action, bool enabled = true) { ToolStripButton button = new(text, NativeUi.Glyph(glyph, 20)) { Enabled = enabled }; button.Click += action; toolbar.Items.Add(button); return button; }
     }
     static int ButtonCode(MouseButtons value) => value switch { MouseButtons.Left => 0, MouseButtons.Right => 1, MouseButtons.Middle => 2, _ => -1 };
     void Queue(InputEvent input) {

@@ -78,9 +78,9 @@ public sealed class ConnectionForm : Form
 
         var throughNode = tree.Nodes.Add("Connect through host");
         var gateway = new Panel { Bounds = panel.Bounds, Visible = false };
-        var enabled = new CheckBox { Text = "Connect through another ZALDEREN Server", Checked = !string.IsNullOrWhiteSpace(source.GatewayHost), Bounds = new Rectangle(0, 0, 398, 26) };
-        enabled.Name = "gatewayEnabled";
-        gateway.Controls.Add(enabled);
+        var gatewayEnabled = new CheckBox { Text = "Connect through another ZALDEREN Server", Checked = !string.IsNullOrWhiteSpace(source.GatewayHost), Bounds = new Rectangle(0, 0, 398, 26) };
+        gatewayEnabled.Name = "gatewayEnabled";
+        gateway.Controls.Add(gatewayEnabled);
         gateway.Controls.Add(NativeUi.Label("Gateway IP address or DNS name:", 0, 45, 398, 22));
         var gatewayHost = NativeUi.TextBox(source.GatewayHost ?? "", 0, 70, 270);
         gateway.Controls.Add(gatewayHost);
@@ -167,12 +167,12 @@ public sealed class ConnectionForm : Form
                 serverPin = fingerprint.Text.Replace(" ", "").Replace(":", "").Replace("\r", "").Replace("\n", "");
                 if (serverPin.Length != 64 || !serverPin.All(Uri.IsHexDigit))
                 {
-                    tree.SelectedNode = tree.Nodes[1];
+                    tree.SelectedNode = securityNode;
                     throw new ArgumentException("Paste the server's complete SHA-256 fingerprint under ZALDEREN Security.");
                 }
                 if (string.IsNullOrWhiteSpace(user.Text))
                     throw new ArgumentException("Enter the server user name under ZALDEREN Security.");
-                if (enabled.Checked && (Uri.CheckHostName(gatewayHost.Text.Trim()) == UriHostNameType.Unknown || !int.TryParse(gatewayPort.Text, out var parsedGatewayPort) || parsedGatewayPort is < 1 or > 65535 || gatewayPinValue.Length != 64 || !gatewayPinValue.All(Uri.IsHexDigit)))
+                if (gatewayEnabled.Checked && (Uri.CheckHostName(gatewayHost.Text.Trim()) == UriHostNameType.Unknown || !int.TryParse(gatewayPort.Text, out var parsedGatewayPort) || parsedGatewayPort is < 1 or > 65535 || gatewayPinValue.Length != 64 || !gatewayPinValue.All(Uri.IsHexDigit)))
                 {
                     tree.SelectedNode = throughNode;
                     throw new ArgumentException("Enter a valid gateway address, port and complete SHA-256 fingerprint.");
@@ -200,9 +200,9 @@ public sealed class ConnectionForm : Form
                 FitToWindow = fit.Checked,
                 SyncClipboard = syncClipboard.Checked,
                 FullKeyboard = fullKeyboard.Checked,
-                GatewayHost = cloud ? source.GatewayHost : enabled.Checked ? gatewayHost.Text.Trim() : null,
-                GatewayPort = cloud ? source.GatewayPort : enabled.Checked ? int.Parse(gatewayPort.Text) : 4899,
-                GatewayFingerprint = cloud ? source.GatewayFingerprint : enabled.Checked ? gatewayPinValue : null,
+                GatewayHost = cloud ? source.GatewayHost : gatewayEnabled.Checked ? gatewayHost.Text.Trim() : null,
+                GatewayPort = cloud ? source.GatewayPort : gatewayEnabled.Checked ? int.Parse(gatewayPort.Text) : 4899,
+                GatewayFingerprint = cloud ? source.GatewayFingerprint : gatewayEnabled.Checked ? gatewayPinValue : null,
                 GatewayUsername = cloud ? source.GatewayUsername : gatewayUser.Text.Trim(),
                 GatewayAuthentication = cloud ? source.GatewayAuthentication : gatewayAuth.SelectedIndex == 1 ? "windows" : "zalderen",
                 AmtHost = source.AmtHost, AmtPort = source.AmtPort, AmtKvmPort = source.AmtKvmPort,

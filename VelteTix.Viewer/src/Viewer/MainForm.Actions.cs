@@ -105,7 +105,7 @@ public sealed partial class MainForm : Form
             if (form.ShowDialog(this) == DialogResult.OK)
             {
                 await RefreshManaged();
-                ((ToolStripItem)status).Text = "Computer saved. Select it and choose a connection mode.";
+                status.Text = "Computer saved. Select it and choose a connection mode.";
             }
         }
         catch (Exception exception) { NativeUi.Error(this, exception); }
@@ -117,7 +117,7 @@ public sealed partial class MainForm : Form
             .Where(item => item.Tag is Computer)
             .Select(item => (Computer)item.Tag!)
             .ToArray();
-        ((ToolStripItem)status).Text = "Scanning saved connections...";
+        status.Text = "Scanning saved connections...";
         Func<CancellationToken, Task<CloudComputer[]>>? cloudList = null;
         if (targets.Any(computer => computer.CloudConnection) && Cloud.SignedIn)
         {
@@ -185,7 +185,7 @@ public sealed partial class MainForm : Form
             var packet = Enumerable.Repeat((byte)0xff, 6).Concat(Enumerable.Range(0, 16).SelectMany(_ => mac)).ToArray();
             using var udp = new UdpClient { EnableBroadcast = true };
             await udp.SendAsync(packet, new System.Net.IPEndPoint(System.Net.IPAddress.Broadcast, 9));
-            if (SessionOpeningAllowed) ((ToolStripItem)status).Text = "Wake-on-LAN packet sent.";
+            if (SessionOpeningAllowed) status.Text = "Wake-on-LAN packet sent.";
         }
         catch (Exception exception)
         {
@@ -259,7 +259,7 @@ public sealed partial class MainForm : Form
                     continue;
                 }
                 ShowSession(entry);
-                ((ToolStripItem)status).Text = UiText.F("Connected to {0}", entry.ComputerName);
+                status.Text = UiText.F("Connected to {0}", entry.ComputerName);
                 return true;
             }
         }

@@ -20,8 +20,7 @@ public sealed partial class MainForm : Form
         }
 
         var selectedId = Selected?.Id;
-        var selectedGroup = Group;
-        BuildTree(selectedGroup);
+        BuildTree(Group);
         if (selectedId is not null)
         {
             foreach (ListViewItem item in list.Items)
@@ -61,7 +60,7 @@ public sealed partial class MainForm : Form
     {
         foreach (var (key, image) in glyphs)
         {
-            using var source = NativeUi.Glyph(key.Item1, key.Item2);
+            using var source = NativeUi.Glyph(key.Kind, key.Size);
             using var graphics = Graphics.FromImage(image);
             graphics.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
             graphics.DrawImageUnscaled(source, Point.Empty);
@@ -86,8 +85,8 @@ public sealed partial class MainForm : Form
         mode = value;
         foreach (var (key, item) in modes)
             item.Checked = key == value;
-        var index = Array.FindIndex(ModeDefinitions, item => item.Item1 == value);
-        modeStatus.Text = UiText.T(ModeDefinitions[index].Item2);
+        var index = Array.FindIndex(ModeDefinitions, item => item.Mode == value);
+        modeStatus.Text = UiText.T(ModeDefinitions[index].Title);
         if (modePicker.SelectedIndex != index)
             modePicker.SelectedIndex = index;
     }
@@ -125,8 +124,7 @@ public sealed partial class MainForm : Form
         foreach (var path in all.Where(p => p.Length > 0).OrderBy(p => p.Count(ch => ch == '/')).ThenBy(p => p))
         {
             var parent = folderNodes[Phonebook.Parent(path)];
-            var segments = path.Split('/');
-            var node = parent.Nodes.Add(segments[^1]);
+            var node = parent.Nodes.Add(path.Split('/')[^1]);
             node.Tag = path; node.ImageKey = node.SelectedImageKey = "folder"; node.ToolTipText = path; folderNodes[path] = node;
         }
 

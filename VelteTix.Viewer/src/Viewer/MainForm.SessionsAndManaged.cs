@@ -19,8 +19,7 @@ public sealed partial class MainForm : Form
         var active = new ToolStripMenuItem(UiText.F("Active sessions ({0})", ActiveSessionCount));
         if (ActiveSessionCount == 0)
         {
-            var none = new ToolStripMenuItem(UiText.T("No active sessions")) { Enabled = false };
-            active.DropDownItems.Add(none);
+            active.DropDownItems.Add(new ToolStripMenuItem(UiText.T("No active sessions")) { Enabled = false });
         }
 
         foreach (var entry in activeWindows.Values.Where(entry => entry.Primary && entry.Connected).ToArray())
@@ -44,8 +43,7 @@ public sealed partial class MainForm : Form
         trayMenu.Items.Add(help);
         trayMenu.Items.Add(new ToolStripSeparator());
         trayMenu.Items.Add(UiText.T("Quit Viewer"), null, async (_, _) => await QuitViewerAsync());
-        var text = UiText.F("VelteTix Viewer — {0} session(s)", ActiveSessionCount);
-        tray.Text = UiText.TrayText(text);
+        tray.Text = UiText.TrayText(UiText.F("VelteTix Viewer — {0} session(s)", ActiveSessionCount));
     }
 
     internal void TrackSession(Form window, string computerName, string kind,
@@ -362,7 +360,7 @@ public sealed partial class MainForm : Form
                     c.CloudServerId == item.ServerId && c.CloudGrantId == item.GrantId);
             }
 
-            bool existing = computer is not null && computers.Contains(computer) &&
+            bool adopted = computer is not null && computers.Contains(computer) &&
                             !IsAccountComputer(computer);
             computer ??= new Computer
             {
@@ -376,7 +374,7 @@ public sealed partial class MainForm : Form
                 !string.Equals(computer.Fingerprint, item.Fingerprint, StringComparison.OrdinalIgnoreCase);
             computer.CloudServerId = item.ServerId; computer.CloudGrantId = item.GrantId;
             if (!fingerprintChanged) computer.Fingerprint = item.Fingerprint;
-            if (!existing) computer.ManagedAccountId = accountId;
+            if (!adopted) computer.ManagedAccountId = accountId;
             // A discovered internet link is never completed with the server's
             // claim about its host/port. A personal connection can keep its own
             // local route, but its account identity and pinned grant are adopted.
@@ -384,7 +382,7 @@ public sealed partial class MainForm : Form
             if (computer.CloudConnection) { computer.Host = "ZALDEREN cloud"; computer.Authentication = "cloud"; }
             // Preserve a same-host local connection's private route/port. A
             // newly discovered account link still receives the server route.
-            else if (!existing)
+            else if (!adopted)
             {
                 computer.Host = item.Host;
                 if (item.Port is > 0 and <= 65535) computer.Port = item.Port;

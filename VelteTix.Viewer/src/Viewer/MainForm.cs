@@ -23,7 +23,7 @@ public sealed partial class MainForm : Form
     private readonly Dictionary<Computer, string> availability = new();
     private readonly List<ToolStripItem> selectedActions = new();
     private readonly List<ToolStripItem> computerActions = new();
-    private readonly Dictionary<(string Kind, int Index), Image> glyphs = new();
+    private readonly Dictionary<(string Kind, int Size), Image> glyphs = new();
     private readonly ImageList smallIcons = new() { ImageSize = new Size(24, 24), ColorDepth = ColorDepth.Depth32Bit };
     private readonly ImageList largeIcons = new() { ImageSize = new Size(40, 40), ColorDepth = ColorDepth.Depth32Bit };
     private readonly ComboBox modePicker = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 258, Font = new Font("Segoe UI", 10) };

@@ -51,8 +51,7 @@ internal sealed class CloudAccountForm : Form
         send = NativeUi.Button("Send code", 408, 43, 126, async (_, _) => await Run(async () =>
         {
             requestedEmail = email.Text.Trim();
-            var challenge = await cloud.Api.RequestActivationAsync(requestedEmail, closing.Token);
-            activation = challenge;
+            activation = await cloud.Api.RequestActivationAsync(requestedEmail, closing.Token);
             message.Text = "Check your email, then enter the six-digit code. It expires shortly.";
             code.Focus();
         }));
@@ -94,7 +93,7 @@ internal sealed class CloudAccountForm : Form
         Controls.AddRange([tabs, message, refresh, close]);
         CancelButton = close;
         email.Text = cloud.Account.Email;
-        SetSignedIn();
+        RenderAccountState();
         Shown += async (_, _) =>
         {
             if (cloud.SignedIn) await Run(RefreshAccount);
@@ -132,7 +131,7 @@ internal sealed class CloudAccountForm : Form
         cloud.SaveAccount(requestedEmail, result.Session, result.Subject);
         SessionChanged?.Invoke();
         Changed = true;
-        SetSignedIn();
+        RenderAccountState();
         await RefreshAccount();
         message.Text = UiText.T("Signed in securely. Your account computers are available on every Viewer.");
     }
@@ -142,7 +141,7 @@ internal sealed class CloudAccountForm : Form
         if (!cloud.SignedIn) throw new InvalidOperationException("Sign in on the Account tab first.");
     }
 
-    void SetSignedIn()
+    void RenderAccountState()
     {
         var signed = cloud.SignedIn;
         accountStatus.Text = signed
@@ -182,7 +181,7 @@ internal sealed class CloudAccountForm : Form
         {
             BeginInvoke(RefreshLanguage); return;
         }
-        SetSignedIn();
+        RenderAccountState();
         foreach (ListViewItem row in managed.Items)
         {
             if (row.Tag is not CloudComputer computer) continue;
@@ -299,7 +298,7 @@ internal sealed class CloudAccountForm : Form
         }
         if (IsDisposed) return;
         managed.Items.Clear();
-        SetSignedIn();
+        RenderAccountState();
         message.Text = "Signed out on this Viewer. Your trial dates and saved enrolments remain on your account.";
     }
 

@@ -202,7 +202,7 @@ sealed class CloudSession : IAsyncDisposable
     internal CloudApi? Owner { get; set; }
     bool used;
 
-    /// <summary>Joins the relay: TLS to the relay host (plain TCP only to a loopback relay of a loopback service).</summary>
+    /// <summary>Joins the relay: TLS to the relay host (plain TCP when the service itself is reached over http).</summary>
     internal async Task<Stream> OpenRelayAsync()
     {
         if (Owner is null || used) throw new InvalidOperationException("This cloud session was already used.");

@@ -2,6 +2,7 @@ using QRCoder;
 using System.Drawing;
 using System.Text.Json;
 using System.Windows.Forms;
+using VelteTix.Shared.Localization;
 
 namespace VelteTix.Viewer;
 
@@ -29,20 +30,20 @@ sealed class CloudMfaForm : Form
         {
             ValidateProvisioning(challenge);
             using var data = QRCodeGenerator.GenerateQrCode(challenge.OtpauthUri, QRCodeGenerator.ECCLevel.M);
-            using var svg = new PngByteQRCode(data);
-            using var stream = new MemoryStream(svg.GetGraphic(5));
+            using var png = new PngByteQRCode(data);
+            using var stream = new MemoryStream(png.GetGraphic(5));
             using var rendered = Image.FromStream(stream);
-            var picture = new PictureBox { Left = 185, Top = 120, Width = 260, Height = 260, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White, Image = new Bitmap(rendered), AccessibleName = VelteTix.Shared.Localization.UiText.T("Authenticator setup QR code") };
+            var picture = new PictureBox { Left = 185, Top = 120, Width = 260, Height = 260, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White, Image = new Bitmap(rendered), AccessibleName = UiText.T("Authenticator setup QR code") };
             Controls.Add(picture);
             Controls.Add(NativeUi.Label("Setup key (keep private):", 20, 394, 587, 28));
-            var key = new TextBox { Left = 20, Top = 426, Width = 587, ReadOnly = true, Text = challenge.Secret, AccessibleName = VelteTix.Shared.Localization.UiText.T("Private authenticator setup key") };
-            VelteTix.Shared.Localization.UiText.KeepLeftToRight(key);
+            var key = new TextBox { Left = 20, Top = 426, Width = 587, ReadOnly = true, Text = challenge.Secret, AccessibleName = UiText.T("Private authenticator setup key") };
+            UiText.KeepLeftToRight(key);
             Controls.Add(key);
             Disposed += (_, _) => { key.Clear(); picture.Image?.Dispose(); };
         }
         Controls.Add(NativeUi.Label(setup ? "Authenticator code:" : "Authenticator or recovery code:", 20, top, 587, 26));
-        code = new TextBox { Left = 20, Top = top + 30, Width = 276, MaxLength = 64, AccessibleName = VelteTix.Shared.Localization.UiText.T("Two-factor code"), AutoCompleteMode = AutoCompleteMode.None };
-        VelteTix.Shared.Localization.UiText.KeepLeftToRight(code);
+        code = new TextBox { Left = 20, Top = top + 30, Width = 276, MaxLength = 64, AccessibleName = UiText.T("Two-factor code"), AutoCompleteMode = AutoCompleteMode.None };
+        UiText.KeepLeftToRight(code);
         message = NativeUi.Label("", 20, top + 70, 587, 48);
         verify = NativeUi.Button("Verify", 380, top + 125, 108, async (_, _) => await VerifyAsync());
         var cancel = NativeUi.Button("Cancel", 500, top + 125, 108, (_, _) => Close());
@@ -69,7 +70,7 @@ sealed class CloudMfaForm : Form
     {
         if (busy) return; var value = code.Text.Trim();
         if (challenge.MfaSetupRequired && (value.Length != 6 || !value.All(char.IsAsciiDigit)))
-        { message.Text = VelteTix.Shared.Localization.UiText.T("Enter the six-digit authenticator code."); return; }
+        { message.Text = UiText.T("Enter the six-digit authenticator code."); return; }
         busy = true; verify.Enabled = code.Enabled = false;
         try
         {
@@ -80,7 +81,7 @@ sealed class CloudMfaForm : Form
         catch (OperationCanceledException) when (closing.IsCancellationRequested) { }
         catch (Exception ex)
         {
-            if (!IsDisposed) { message.Text = VelteTix.Shared.Localization.UiText.T(ex.Message); code.Clear(); }
+            if (!IsDisposed) { message.Text = UiText.T(ex.Message); code.Clear(); }
         }
         finally { busy = false; if (!IsDisposed) { verify.Enabled = code.Enabled = true; code.Focus(); } }
     }
@@ -94,8 +95,8 @@ sealed class CloudRecoveryCodesForm : Form
             throw new InvalidDataException("The account service returned invalid recovery codes.");
         NativeUi.Setup(this, "Save your recovery codes", 622, 456, true); ControlBox = false;
         Controls.Add(NativeUi.Label("Save these recovery codes somewhere private, away from this PC.\nEach code works once if you lose access to your authenticator app.\nThese codes are shown only now. Never send them to support.", 20, 20, 580, 84));
-        var text = new TextBox { Left = 20, Top = 117, Width = 580, Height = 212, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Text = string.Join(Environment.NewLine, codes), AccessibleName = VelteTix.Shared.Localization.UiText.T("Private one-time recovery codes") };
-        VelteTix.Shared.Localization.UiText.KeepLeftToRight(text);
+        var text = new TextBox { Left = 20, Top = 117, Width = 580, Height = 212, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Text = string.Join(Environment.NewLine, codes), AccessibleName = UiText.T("Private one-time recovery codes") };
+        UiText.KeepLeftToRight(text);
         var saved = new CheckBox { Left = 20, Top = 345, Width = 580, Height = 36, Text = "I saved my recovery codes in a safe place." };
         var done = NativeUi.Button("Continue", 470, 399, 130, (_, _) => { DialogResult = DialogResult.OK; Close(); }); done.Enabled = false;
         saved.CheckedChanged += (_, _) => done.Enabled = saved.Checked;
@@ -154,7 +155,7 @@ sealed class CloudPairForm : Form
             var claim = await cloud.Api.ClaimAsync(value, name.Text.Trim(), closing.Token);
             pendingRequest = claim.RequestId;
             if (cancelPending) { await CancelKnownRequest(); return; }
-            message.Text = VelteTix.Shared.Localization.UiText.F("Waiting for the person at the remote PC to approve {0}.\n\nKeep this window open. No remote access starts before approval.", cloud.Account.Email);
+            message.Text = UiText.F("Waiting for the person at the remote PC to approve {0}.\n\nKeep this window open. No remote access starts before approval.", cloud.Account.Email);
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(closing.Token);
             timeout.CancelAfter(TimeSpan.FromMinutes(5));
             while (claim.Status == "pending")
@@ -173,7 +174,7 @@ sealed class CloudPairForm : Form
         catch (Exception ex)
         {
             if (!IsDisposed && !closing.IsCancellationRequested)
-            { message.Text = VelteTix.Shared.Localization.UiText.T(ex.Message); NativeUi.Error(this, ex); }
+            { message.Text = UiText.T(ex.Message); NativeUi.Error(this, ex); }
         }
         finally
         {

@@ -44,8 +44,8 @@ internal static class UpdateCoordinator
 
         using UpdateTransport transport = new();
         byte[] envelope = await transport.GetManifestAsync(ct);
-        UpdateHighWater water = UpdateStorage.Read<UpdateHighWater>(Path.Combine(UpdateStorage.Private, "high-water.json")) ?? new UpdateHighWater(0, null);
-        UpdateManifest manifest = VerifyPolicy(envelope, DateTimeOffset.UtcNow, water, null, VerificationStage.Check);
+        UpdateHighWater highWater = UpdateStorage.Read<UpdateHighWater>(Path.Combine(UpdateStorage.Private, "high-water.json")) ?? new UpdateHighWater(0, null);
+        UpdateManifest manifest = VerifyPolicy(envelope, DateTimeOffset.UtcNow, highWater, null, VerificationStage.Check);
         UpdateStorage.Write(Path.Combine(UpdateStorage.Private, "high-water.json"), new UpdateHighWater(manifest.Sequence, UpdatePolicy.PayloadSha256(envelope)));
         UpdatePackage[] targets = manifest.Packages.Where(package => products.Any(p => p.Role == package.Role && Version.Parse(p.Version) < Version.Parse(package.Version))).ToArray();
         if (targets.Length == 0) return;
@@ -63,7 +63,7 @@ internal static class UpdateCoordinator
         File.Copy(source, worker, false);
         string sourceHash = Hash(source);
         if (Hash(worker) != sourceHash) throw new IOException("The update worker copy did not verify.");
-        UpdateJob created = new(1, id, DateTimeOffset.UtcNow, targets.Select(t => t.Role).ToArray(), sourceHash, 0, null, 0, null, 0, null, false, null, 0, false);
+        UpdateJob created = new(1, id, DateTimeOffset.UtcNow, targets.Select(t => t.Role).ToArray(), sourceHash);
         SaveJob(created);
         StartWorker(created);
     }
@@ -105,7 +105,7 @@ internal static class UpdateCoordinator
             Hash(staged) != job.WorkerSha256)
             throw new UnauthorizedAccessException("The update worker is outside its verified staging directory.");
         HashSet<(string Role, int Session)> previous = new((job.PreviousUi ?? []).Select(p => (p.Role, p.Session)));
-        bool headlessVisibleNoticeCompleted = job.Interrupted;
+        bool interrupted = job.Interrupted;
         bool completed = false;
         bool terminalFailure = false;
         string targetVersion = "pending";
@@ -113,10 +113,10 @@ internal static class UpdateCoordinator
         {
         try
         {
-            UpdateHighWater water = UpdateStorage.Read<UpdateHighWater>(Path.Combine(UpdateStorage.Private, "high-water.json")) ?? new(0, null);
+            UpdateHighWater highWater = UpdateStorage.Read<UpdateHighWater>(Path.Combine(UpdateStorage.Private, "high-water.json")) ?? new(0, null);
             byte[] envelope = File.ReadAllBytes(Path.Combine(directory, "manifest.json"));
             bool recoveringInstaller = UpdateWindows.SameRunningProcess(job.InstallerPid, job.InstallerStartedUtc, InstallerPath);
-            UpdateManifest manifest = VerifyPolicy(envelope, job.CreatedUtc, water, id, VerificationStage.WorkerInitial);
+            UpdateManifest manifest = VerifyPolicy(envelope, job.CreatedUtc, highWater, id, VerificationStage.WorkerInitial);
             targetVersion = manifest.Packages[0].Version;
             if (recoveringInstaller)
             {
@@ -152,7 +152,7 @@ internal static class UpdateCoordinator
                 {
                     // Fail before a foreground notice if valid-but-expired metadata can no longer
                     // satisfy the immutable job.
-                    VerifyPolicy(envelope, DateTimeOffset.UtcNow, water, id, VerificationStage.BeforeNotice);
+                    VerifyPolicy(envelope, DateTimeOffset.UtcNow, highWater, id, VerificationStage.BeforeNotice);
                 }
                 catch (InvalidDataException)
                 {
@@ -182,20 +182,20 @@ internal static class UpdateCoordinator
                     "A required update will close all VelteTix programs and sessions, then restart them. Save your work.");
                 UpdateStorage.Event("update-warning", new { id, targetVersion, deadline, sessions = previous.Select(p => new { p.Role, p.Session }).ToArray() });
                 Stopwatch countdown = Stopwatch.StartNew();
-                UpdateCoordinator.Diagnostic("countdown-delay-enter", new { id, delayMs = 60_000, deadline, threadId = Environment.CurrentManagedThreadId, apartment = Thread.CurrentThread.GetApartmentState().ToString() });
+                Diagnostic("countdown-delay-enter", new { id, delayMs = 60_000, deadline, threadId = Environment.CurrentManagedThreadId, apartment = Thread.CurrentThread.GetApartmentState().ToString() });
                 await Task.Delay(TimeSpan.FromSeconds(60));
-                UpdateCoordinator.Diagnostic("countdown-delay-exit", new { id, delayMs = 60_000, elapsedMs = countdown.ElapsedMilliseconds, threadId = Environment.CurrentManagedThreadId, apartment = Thread.CurrentThread.GetApartmentState().ToString() });
-                UpdateCoordinator.VerifyPolicy(envelope, DateTimeOffset.UtcNow, water, id, VerificationStage.AfterCountdown);
+                Diagnostic("countdown-delay-exit", new { id, delayMs = 60_000, elapsedMs = countdown.ElapsedMilliseconds, threadId = Environment.CurrentManagedThreadId, apartment = Thread.CurrentThread.GetApartmentState().ToString() });
+                VerifyPolicy(envelope, DateTimeOffset.UtcNow, highWater, id, VerificationStage.AfterCountdown);
                 foreach (UpdatePackage package in pending)
-                    UpdateCoordinator.VerifyPackage(Path.Combine(directory, FileName(package)), package, id, VerificationStage.AfterCountdown);
+                    VerifyPackage(Path.Combine(directory, FileName(package)), package, id, VerificationStage.AfterCountdown);
                 job = job with { Interrupted = true, PreviousUi = previous.Select(p => new UpdateUiSession(p.Role, p.Session)).ToArray() };
                 SaveJob(job);
-                headlessVisibleNoticeCompleted = true;
+                interrupted = true;
                 UpdateStorage.Status("installing", targetVersion, DateTimeOffset.UtcNow.AddMinutes(10), "Installing the required update. VelteTix will restart automatically.");
                 await UpdateWindows.StopAllAsync(products, CancellationToken.None);
                 foreach (UpdatePackage target in pending)
                 {
-                    VerifyPolicy(envelope, DateTimeOffset.UtcNow, water, id, VerificationStage.BeforeInstall);
+                    VerifyPolicy(envelope, DateTimeOffset.UtcNow, highWater, id, VerificationStage.BeforeInstall);
                     VerifyPackage(Path.Combine(directory, FileName(target)), target, id, VerificationStage.BeforeInstall);
                     await UpdateWindows.StopAllAsync(UpdateWindows.Installed(), CancellationToken.None);
                     // /norestart MUST be followed by a blocking wait; ExitCode is valid only after
@@ -237,7 +237,7 @@ internal static class UpdateCoordinator
         }
         catch (Exception error)
         {
-            if (error is InvalidDataException or System.Security.Cryptography.CryptographicException) terminalFailure = true;
+            if (error is InvalidDataException or CryptographicException) terminalFailure = true;
             UpdateStorage.Log($"Required update failed: {error.GetType().Name}: {error.Message}");
             job = job with { WorkerPid = 0, WorkerStartedUtc = null, NextAttemptUtc = DateTimeOffset.UtcNow.AddMinutes(15), Attempts = job.Attempts + 1 };
             SaveJob(job);
@@ -247,12 +247,12 @@ internal static class UpdateCoordinator
         {
             // The private staging directory is owned by this worker and must be removed
             // while this instance still owns the internal coordinator.lock.
-            bool installerJournalExists = UpdateWindows.SameRunningProcess(
+            bool installerActive = UpdateWindows.SameRunningProcess(
                 job.InstallerPid, job.InstallerStartedUtc, InstallerPath);
             UpdateRecovery.Apply(
-                headlessVisibleNoticeCompleted,
+                interrupted,
                 completed || terminalFailure,
-                installerJournalExists,
+                installerActive,
                 () => UpdateWindows.RestartServices(UpdateWindows.Installed()),
                 () => UpdateStorage.Status(completed ? "completed" : "failed", targetVersion,
                     DateTimeOffset.UtcNow, completed
@@ -281,7 +281,7 @@ internal static class UpdateCoordinator
     internal static void ValidateJob(UpdateJob job)
     {
         UpdateStorage.RunDirectory(job.Id);
-        if (job.Schema is not 1 or < 1 || job.CreatedUtc > DateTimeOffset.UtcNow.AddMinutes(5) ||
+        if (job.Schema is not 1 || job.CreatedUtc > DateTimeOffset.UtcNow.AddMinutes(5) ||
             job.Roles.Length is < 1 or > 2 || job.Roles.Distinct().Count() != job.Roles.Length ||
             job.Roles.Any(r => r is not ("Server" or "Viewer")) || job.WorkerSha256.Length != 64 ||
             job.WorkerSha256.Any(c => !Uri.IsHexDigit(c)) ||
@@ -292,7 +292,7 @@ internal static class UpdateCoordinator
 
     private static void SaveJob(UpdateJob job)
     {
-        System.Diagnostics.Stopwatch stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        Stopwatch stopwatch = Stopwatch.StartNew();
         bool completed = false;
         Diagnostic("job-save-enter", new { job.Id, job.Interrupted, installerJournal = job.InstallerPid > 0 });
         try
@@ -334,14 +334,14 @@ internal static class UpdateCoordinator
         await wait;
     }
 
-    private static UpdateManifest VerifyPolicy(byte[] envelope, DateTimeOffset now, UpdateHighWater water, string? id, VerificationStage stage)
+    private static UpdateManifest VerifyPolicy(byte[] envelope, DateTimeOffset now, UpdateHighWater highWater, string? id, VerificationStage stage)
     {
         Stopwatch stopwatch = Stopwatch.StartNew();
         bool succeeded = false;
         Diagnostic("policy-verification-enter", new { id, stage = stage.ToString(), managedThreadId = Environment.CurrentManagedThreadId, apartment = Thread.CurrentThread.GetApartmentState().ToString() });
         try
         {
-            UpdateManifest manifest = UpdatePolicy.Verify(envelope, now, water.Sequence, water.PayloadSha256);
+            UpdateManifest manifest = UpdatePolicy.Verify(envelope, now, highWater.Sequence, highWater.PayloadSha256);
             succeeded = true;
             return manifest;
         }

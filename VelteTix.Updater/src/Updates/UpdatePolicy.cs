@@ -69,18 +69,18 @@ public static class UpdatePolicy
         RegexOptions.CultureInvariant | RegexOptions.NonBacktracking);
     static readonly System.Text.UTF8Encoding Utf8 = new(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
 
-    internal static void RejectDuplicateJsonFields(System.Text.Json.JsonElement value)
+    internal static void RejectDuplicateJsonFields(JsonElement value)
     {
-        if (value.ValueKind == System.Text.Json.JsonValueKind.Object)
+        if (value.ValueKind == JsonValueKind.Object)
         {
-            var names = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+            var names = new HashSet<string>(StringComparer.Ordinal);
             foreach (var item in value.EnumerateObject())
             {
                 if (!names.Add(item.Name)) throw Invalid("Duplicate update fields are not permitted.");
                 RejectDuplicateJsonFields(item.Value);
             }
         }
-        else if (value.ValueKind == System.Text.Json.JsonValueKind.Array)
+        else if (value.ValueKind == JsonValueKind.Array)
             foreach (var item in value.EnumerateArray()) RejectDuplicateJsonFields(item);
     }
 
@@ -132,7 +132,7 @@ public static class UpdatePolicy
         var payloadSha = Convert.ToHexString(SHA256.HashData(payload)).ToLowerInvariant();
         if (highestSequence != 0)
         {
-            if (highestPayloadSha256 == null || !System.Text.RegularExpressions.Regex.IsMatch(highestPayloadSha256, "\\A[A-Fa-f0-9]{64}\\z", System.Text.RegularExpressions.RegexOptions.CultureInvariant)
+            if (highestPayloadSha256 == null || !Regex.IsMatch(highestPayloadSha256, "\\A[A-Fa-f0-9]{64}\\z", RegexOptions.CultureInvariant)
                 || manifest.Sequence == highestSequence
                 && !string.Equals(payloadSha, highestPayloadSha256, StringComparison.OrdinalIgnoreCase))
                 throw Invalid("The update release sequence is inconsistent.");
@@ -161,7 +161,7 @@ public static class UpdatePolicy
     public static Version ValidateVersion(string? version)
     {
         if (version is null || !CanonicalVersion.IsMatch(version)
-            || !System.Version.TryParse(version, out var parsed)
+            || !Version.TryParse(version, out var parsed)
             || parsed.Major > 255 || parsed.Minor > 255 || parsed.Build > 65_535
             || parsed.Revision != -1)
             throw Invalid("An update version is invalid.");
@@ -222,8 +222,8 @@ public static class UpdatePolicy
     static void RequireUniqueJson(byte[] bytes)
     {
         Utf8.GetString(bytes);
-        using var document = System.Text.Json.JsonDocument.Parse(bytes, new System.Text.Json.JsonDocumentOptions
-        { MaxDepth = 8, AllowTrailingCommas = false, CommentHandling = System.Text.Json.JsonCommentHandling.Disallow });
+        using var document = JsonDocument.Parse(bytes, new JsonDocumentOptions
+        { MaxDepth = 8, AllowTrailingCommas = false, CommentHandling = JsonCommentHandling.Disallow });
         RejectDuplicateJsonFields(document.RootElement);
     }
 

@@ -17,7 +17,7 @@ internal static class UpdateSecurity
     {
         ArgumentNullException.ThrowIfNull(security);
         // Never launch from any object whose access-control list is absent or null.
-        var descriptor = new System.Security.AccessControl.RawSecurityDescriptor(security.GetSecurityDescriptorBinaryForm(), 0);
+        var descriptor = new RawSecurityDescriptor(security.GetSecurityDescriptorBinaryForm(), 0);
         if (descriptor.DiscretionaryAcl is null)
             throw new UnauthorizedAccessException("Update paths cannot have an absent or null access-control list.");
         if (!Trusted(security.GetOwner(typeof(SecurityIdentifier)) as SecurityIdentifier))

@@ -65,7 +65,7 @@ internal static class UpdateServiceRuntime
                 try { await UpdateCoordinator.CheckOnceAsync(role, ct); }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { return; }
                 catch (Exception ex) { UpdateStorage.Log("Update check will retry: " + ex.GetType().Name + ": " + ex.Message); }
-                await Task.Delay((File.Exists(UpdateStorage.Current) ? TimeSpan.FromSeconds(15) : TimeSpan.FromMinutes(15) + TimeSpan.FromSeconds(Random.Shared.Next(0, 61))), ct);
+                await Task.Delay(File.Exists(UpdateStorage.Current) ? TimeSpan.FromSeconds(15) : TimeSpan.FromMinutes(15) + TimeSpan.FromSeconds(Random.Shared.Next(0, 61)), ct);
             }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }

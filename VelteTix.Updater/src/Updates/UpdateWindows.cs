@@ -51,7 +51,7 @@ internal static class UpdateWindows
                 if (ProductInfo(product, "AssignmentType") != "1") continue;
                 if (result.Any(p => p.Role == role)) throw new IOException($"More than one {role} installation is registered.");
                 string version = ProductInfo(product, "VersionString"), location = ProductInfo(product, "InstallLocation");
-                if (!System.Version.TryParse(version, out _) || !Path.IsPathFullyQualified(location))
+                if (!Version.TryParse(version, out _) || !Path.IsPathFullyQualified(location))
                     throw new IOException($"The {role} installation has no usable version or location.");
                 string directory = Path.TrimEndingDirectorySeparator(Path.GetFullPath(location));
                 UpdateStorage.ValidateDirectory(directory, true);

@@ -533,17 +533,17 @@ internal static partial class CloudService
                 try { while (await stream.ReadAsync(new byte[64]) > 0) { } }
                 finally { lock (Gate) if (server.Control == stream) server.Control = null; }
             }
-            else if (hello is ["ACCEPT", var ticket, var token2])
+            else if (hello is ["ACCEPT", var ticket, var serverToken])
             {
                 TaskCompletionSource<Stream>? join = null;
                 lock (Gate)
-                    if (Servers.Values.Any(s => s.Token == token2)) Joins.Remove(ticket, out join);
+                    if (Servers.Values.Any(s => s.Token == serverToken)) Joins.Remove(ticket, out join);
                 if (join is null || !join.TrySetResult(stream)) await Say(stream, "ERR This session was not requested.");
                 else return;
             }
-            else if (hello is ["VIEWER", var ticket3])
+            else if (hello is ["VIEWER", var viewerTicket])
             {
-                await JoinAsync(stream, ticket3);
+                await JoinAsync(stream, viewerTicket);
             }
         }
         catch (Exception error) when (error is IOException or SocketException or ObjectDisposedException) { }

@@ -66,14 +66,14 @@ public sealed class AmtTests(AmtStandIn amt) : IClassFixture<AmtStandIn>
             main.Show();
             var said = CloudTests.Boxes("OK");
             var list = All(main).OfType<ListView>().First();
-            var computer = main.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "&Computer").DropDownItems.OfType<ToolStripItem>().ToArray();
+            var computerMenu = main.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "&Computer").DropDownItems.OfType<ToolStripItem>().ToArray();
             async Task Choose(string item, int answers, string mac = "00-11-22-33-44-55")
             {
                 list.SelectedItems.Clear();
                 var entry = list.Items.Cast<ListViewItem>().First(i => i.Tag is Computer { Name: "vPro" });
                 ((Computer)entry.Tag).Mac = mac;
                 entry.Selected = true;
-                computer.First(i => i.Text.Replace("&", "") == item).PerformClick();
+                computerMenu.First(i => i.Text.Replace("&", "") == item).PerformClick();
                 await UiThread.Until(() => said.Count == answers);
             }
             await Choose("Wake-on-LAN", 1, "00-11-22-33-44");

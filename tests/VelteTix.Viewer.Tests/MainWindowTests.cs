@@ -178,10 +178,10 @@ public sealed class MainWindowTests : IClassFixture<TestHome>
         {
             UiThread.Answer = fileDialog;
             Menu(form, "File", "Import address book...").PerformClick();
-            return (List(form).Items.Cast<ListViewItem>().Select(i => i.Text).ToArray(), AddressBook.Load().Single().Group);
+            return (names: List(form).Items.Cast<ListViewItem>().Select(i => i.Text).ToArray(), AddressBook.Load().Single().Group);
         });
         File.Delete(file);
-        Assert.Contains("Office PC", imported.Item1);
+        Assert.Contains("Office PC", imported.names);
         Assert.Equal("Office/Floor 2", imported.Group);
     }
 
@@ -285,10 +285,10 @@ public sealed class MainWindowTests : IClassFixture<TestHome>
             var hidden = form.Visible;
             var tray = Field<ContextMenuStrip>(form, "trayMenu");
             tray.Items.Cast<ToolStripItem>().First(i => i.Text == "Open Viewer").PerformClick();
-            return (hidden, form.Visible, tray.Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray());
+            return (hidden, form.Visible, items: tray.Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray());
         });
         Assert.Equal((false, true), (states.hidden, states.Visible));
-        Assert.Contains("Quit Viewer", states.Item3);
+        Assert.Contains("Quit Viewer", states.items);
     }
 
     [Fact]

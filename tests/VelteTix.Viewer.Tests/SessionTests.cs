@@ -218,7 +218,7 @@ public class SessionTests
         UiThread.Run(async () =>
         {
             MainForm main = await SignedInMain(cloud, url, "chat");
-            UiThread.Answer = dialog => (Field<TextBox>(dialog, "password").Text = Field<TextBox>(dialog, "username").Text == "gate" ? "pw2" : "pw1") is var _ && Press(dialog, "OK");
+            UiThread.Answer = dialog => { Field<TextBox>(dialog, "password").Text = Field<TextBox>(dialog, "username").Text == "gate" ? "pw2" : "pw1"; return Press(dialog, "OK"); };
             var before = Application.OpenForms.OfType<ChatForm>().ToArray();
             await Open(main, computer);
             main.ConfirmSessionClose = _ => true;

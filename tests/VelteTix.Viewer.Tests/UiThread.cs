@@ -7,7 +7,7 @@ namespace VelteTix.Viewer.Tests;
 internal static class UiThread
 {
     private static readonly Control marshal;
-    private static readonly System.Windows.Forms.Timer dialogs;
+    private static readonly System.Windows.Forms.Timer dialogTimer;
     private static readonly List<string> seen = new();
 
     /// <summary>Called for each new modal form; returns true once it has answered it.</summary>
@@ -36,7 +36,7 @@ internal static class UiThread
         thread.Start();
         ready.Wait();
         marshal = created!;
-        dialogs = timer!;
+        dialogTimer = timer!;
     }
 
     private static readonly HashSet<Form> answered = new();

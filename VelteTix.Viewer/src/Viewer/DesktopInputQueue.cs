@@ -2,7 +2,7 @@ using System.Runtime.CompilerServices;
 
 namespace VelteTix.Viewer;
 
-// Wire-decoded events can arrive in large bursts. A mouse move carries only
+// Input events can arrive in large bursts. A mouse move carries only
 // the latest actionable pointer position, so successive moves are coalesced.
 // Other events remain distinct; a non-move event beyond the capacity signals
 // an overload and faults the queue, discarding what was pending.

@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Text.Json;
 using static VelteTix.Viewer.Tests.CloudTests;
 
@@ -143,5 +146,26 @@ public class CloudRuleTests : IClassFixture<TestHome>
         Assert.Equal("Sign in required", (await Scan(null!))[0]);
         Assert.Equal("Sign in required", (await Scan(_ => throw new UnauthorizedAccessException()))[0]);
         Assert.Equal("Cloud status unavailable", (await Scan(_ => throw new IOException()))[0]);
+    }
+
+    [Fact]
+    public async Task AFailedAnswerWhoseBodyIsNotAnObjectIsReportedByItsStatus()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Environment.SetEnvironmentVariable("VELTETIX_CLOUD_URL", $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/");
+        var answered = Task.Run(() =>
+        {
+            using var client = listener.AcceptTcpClient();
+            var stream = client.GetStream();
+            stream.Read(new byte[65536], 0, 65536);
+            byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 503 Service Unavailable\r\nContent-Type: application/json\r\nContent-Length: 2\r\nConnection: close\r\n\r\n[]");
+            stream.Write(answer, 0, answer.Length);
+        });
+        using var workspace = new CloudWorkspace();
+        var error = await Assert.ThrowsAsync<IOException>(() => workspace.Api.LicenceAsync());
+        Assert.Equal("The ZALDEREN cloud service refused the request (503).", error.Message);
+        await answered;
+        listener.Stop();
     }
 }

@@ -117,7 +117,8 @@ sealed class CloudApi : IDisposable
         try
         {
             using var document = JsonDocument.Parse(text);
-            return document.RootElement.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.String &&
+            return document.RootElement.ValueKind == JsonValueKind.Object &&
+                   document.RootElement.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.String &&
                    error.GetString() is { Length: > 0 and < 500 } message ? message : null;
         }
         catch (JsonException) { return null; }

@@ -69,8 +69,8 @@ public static class NativeUi
         switch (kind)
         {
             case "folder":
-                g.FillRectangle(new SolidBrush(Color.FromArgb(232, 182, 64)), R(1, 4, 14, 10));
-                g.FillRectangle(new SolidBrush(Color.FromArgb(214, 160, 40)), R(1, 2.5f, 6, 2.5f));
+                using (SolidBrush body = new(Color.FromArgb(232, 182, 64)), tab = new(Color.FromArgb(214, 160, 40)))
+                { g.FillRectangle(body, R(1, 4, 14, 10)); g.FillRectangle(tab, R(1, 2.5f, 6, 2.5f)); }
                 break;
             case "list":
                 for (var row = 0; row < 3; row++) { g.FillRectangle(pen.Brush, R(1.5f, 3 + row * 4, 2, 2)); Line(5, 4 + row * 4, 14.5f, 4 + row * 4); }
